@@ -13,7 +13,7 @@ public record Grant(
     string[] Rights,
     string Offer,
     string Proof,
-    string ParentGrantId,
+    string? ParentGrantId,
     string State = "pending",
     string? AcceptedEnvelope = null,
     string? AcceptanceProof = null,

@@ -17,4 +17,4 @@ public sealed record HelloFinishRequest(string Ticket, JsonElement Credential);
 /// Profile is "windows_hello" when omitted; Counter is unsigned, so it never goes negative.
 /// </summary>
 public sealed record HelloCredential(string Id, string OrganizationId, byte[] CredentialId, byte[] PublicKey, byte[] UserHandle, uint Counter, long Revision, bool Enabled, string Profile = "windows_hello");
-public sealed record HelloCeremony(string Id, string IdentityId, string DeviceId, string OrganizationId, string Purpose, string Options, long Expires, long Revision, string SessionId);
+public sealed record HelloCeremony(string Id, string IdentityId, string DeviceId, string OrganizationId, string Purpose, string Options, long Expires, long Revision, string? SessionId);

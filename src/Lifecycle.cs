@@ -15,8 +15,8 @@ public sealed partial class VaultService
         =>revoked.Contains(grant.Id)&&(grant.State is "accepted" or "pending"||(adopting&&grant.State=="revoked"&&GrantRevocationProof(tx,grant)==existing!.Proof));
     static bool InviteBelongsTo(Invite invitation,string? identity)=>!invitation.Consumed&&(invitation.RecipientId==identity||invitation.SenderId==identity);
     static bool CustodiedPreparation(SharingPreparation preparation,string identity)=>preparation.CustodianId==identity;
-IncidentView IncidentUpdate(Store.Tx tx,Session session,string code,ActionProof action)
-    {var data=Data<IncidentUpdateData>(action);Session(tx,session);SecurityAdmin(tx,session,data.ScopeId);mfa.AdministrativeMfa(tx,session.IdentityId,code);
+object IncidentUpdate(Store.Tx tx,Session session,string code,ActionProof action)
+    {var data=Data<IncidentUpdateData>(action);SecurityAdmin(tx,session,data.ScopeId);auth.AdministrativeMfa(tx,session.IdentityId,code);
         // The base revision must match the stored one, so a concurrent edit or an already closed
         // incident gives a 409 instead of being overwritten.
         var incident=tx.Get<SecurityIncident>("org-incident",data.Id)??tx.Need<SecurityIncident>("server-incident",data.Id);Require.That(incident.ScopeId==data.ScopeId&&incident.Revision==data.BaseRevision&&incident.Status!="closed","incident_revision_conflict",409);

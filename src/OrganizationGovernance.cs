@@ -13,6 +13,6 @@ public record OrganizationApproval(string Id, string ScopeId, string Operation, 
 /// </summary>
 public record GovernanceExposureItem(string ResourceId, int Epoch);
 
-public record GovernanceGrantDisable(string Id, string ScopeId, string Reason, long At, string EvidenceProof, GovernanceExposureItem[] Resources);
+public record GovernanceGrantDisable(string Id, string ScopeId, string Reason, long At, string? EvidenceProof, GovernanceExposureItem[] Resources);
 
 public record OrganizationGovernanceAudit(string Id, string ScopeId, string ActorId, string Action, string Target, long At, string Proof, string Certificate);

@@ -46,3 +46,13 @@ public record OrganizationReview(
     string? IdentityId = null,
     string? ResourceId = null
 );
+
+/// <summary>
+/// MemberSince holds the team revision from which each member belongs to the team.
+/// </summary>
+public record OrganizationTeam(string Id, string ScopeId, string Name, string[] MemberIds, Dictionary<string, long> MemberSince, long Revision, bool Deleted, string Proof, string Certificate);
+
+/// <summary>
+/// An organization with no stored policy gets revision 0 with no proof or certificate.
+/// </summary>
+public record OrganizationSecurityPolicy(string ScopeId, long Revision, bool TwoPersonApproval, bool RequireTemporaryAccess, int MaxTemporaryAccessHours, int AccessReviewDays, int MinimumRecoveryCustodians, string? Proof, string? Certificate);

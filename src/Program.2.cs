@@ -343,7 +343,7 @@ public sealed partial class VaultService
                 "sharing_cancel_custodian_required", 403);
             // In a personal scope the earlier check already makes the caller the owner.
             var owner = member is not null ? member.Role == "owner" : scope.OwnerId == session.IdentityId;
-            ahq.AdministrativeMfa(tx, session.IdentityId, code);
+            auth.AdministrativeMfa(tx, session.IdentityId, code);
             var root = tx.Need<Resource>("resource", data.RootId);
             Require.That(root.ScopeId == data.ScopeId && !root.Deleted, "wrong_resource_scope", 403);
             var preparation = tx.Get<SharingPreparation>("sharing-preparation", data.ShareId);
@@ -406,13 +406,13 @@ public sealed partial class VaultService
                 var user = tx.Need<User>("user", session.IdentityId);
                 var key = Crypto.VerifyStored(item.Certificate, user.RootKey, "pv-device+jwt");
                 Require.That(Crypto.Identity(Crypto.Text(key, "iss")) == session.IdentityId
-                    && Crypto.Text(key, "aud") == ahr.PublicOrigin,
+                    && Crypto.Text(key, "aud") == options.PublicOrigin,
                     "share_history_boundary_required", 409);
                 var action = Crypto.VerifyStored(item.Proof!, Crypto.Text(key, "contentKey"), "pv-action+jwt");
                 Require.That(Crypto.Text(action, "op") == "keys.rotate"
                     && Crypto.Text(action, "iss") == session.IdentityId
                     && Crypto.Text(action, "sub") == Crypto.Text(key, "sub")
-                    && Crypto.Text(action, "aud") == ahr.PublicOrigin + "/v1",
+                    && Crypto.Text(action, "aud") == options.PublicOrigin + "/v1",
                     "share_history_boundary_required", 409);
                 var rotation = Crypto.Data<RotationData>(action);
                 Require.That(rotation.ShareId == grant.Id && rotation.ShareRootId == root.Id,

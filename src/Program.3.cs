@@ -59,7 +59,7 @@ public static class OrganizationNames{
   /// come from the invitation, then the existing member, then the user, then "Member".
   /// </summary>
   public static Member Joined(Store.Tx tx,Member member,Invite? invitation=null)
-  {Ensure(tx,member.ScopeId);var existing=tx.Get<Member>("member",member.Id);var result=member with{Username=AllocateUsername(tx,member.ScopeId,member.IdentityId,invitation?.Username??existing?.Username,invitation?.Id),DisplayName=AllocateDisplay(tx,member.ScopeId,invitation?.DisplayName??existing?.DisplayName??tx.Get<User>("user",member.IdentityId)?.DisplayName??"Member",member.IdentityId,invitation?.Id)};result.ProfileRevision=existing is null?1:existing.ProfileRevision+1;return result;}
+  {Ensure(tx,member.ScopeId);var existing=tx.Get<Member>("member",member.Id);var result=member with{Username=AllocateUsername(tx,member.ScopeId,member.IdentityId,invitation?.Username??existing?.Username,invitation?.Id),DisplayName=AllocateDisplay(tx,member.ScopeId,invitation?.DisplayName??existing?.DisplayName??tx.Get<User>("user",member.IdentityId)?.DisplayName??"Member",member.IdentityId,invitation?.Id),ProfileRevision=existing is null?1:existing.ProfileRevision+1};return result;}
   /// <summary>
   /// The revision is checked first, so a stale edit fails before any name rule. Only owners may
   /// change a username.

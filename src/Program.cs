@@ -11,54 +11,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using PasswordVault.Server;
 
-namespace PasswordVault.Server
-{
-    public sealed class ServerOptions
-    {
-        public string Mode { get; set; } = "Local";
-        public string DataDirectory { get; set; } = "./data";
-        public string PublicOrigin { get; set; } = "http://127.0.0.1:4000";
-        public string SetupMode { get; set; } = "Token";
-        public int MaxRequestBytes { get; set; } = 1024 * 1024;
-        public int MaxCiphertextBytes { get; set; } = 768 * 1024;
-        public int MaxResourcesPerScope { get; set; } = 5000;
-        public int MaxScopesPerIdentity { get; set; } = 500;
-        public int MaxOpenInvitationsPerActor { get; set; } = 200;
-        public int MaxPendingGrantsPerIdentity { get; set; } = 200;
-        public int MaxRelationshipsPerIdentity { get; set; } = 1000;
-        public int PasswordMemoryBytes { get; set; } = 64 * 1024 * 1024;
-        public int PasswordSlowHashPermits { get; set; } = 1;
-        public bool EnableProcessLock { get; set; } = true;
-        public bool AllowInsecureLoopback { get; set; }
-        /// <summary>
-        /// This throws on the first rule broken; limits are checked against fixed ranges, not
-        /// against each other, except the ciphertext headroom.
-        /// </summary>
-        public void Validate()
-        {
-            if (Mode is not ("Local" or "Team" or "Public")) { throw new InvalidOperationException("Vault mode must be Local, Team, or Public."); }
-            if (string.IsNullOrWhiteSpace(DataDirectory)) { throw new InvalidOperationException("Data directory is required."); }
-            if (SetupMode is not ("Token" or "FirstUser")) { throw new InvalidOperationException("Setup mode must be Token or FirstUser."); }
-            // A relative or unparsable origin throws UriFormatException here, not the
-            // InvalidOperationException below.
-            var uri = new Uri(PublicOrigin, UriKind.Absolute);
-            // && binds tighter than ||, so the first clause reads "not https and not an allowed
-            // loopback". The host rules accept only ASCII letters, digits, dots and hyphens in
-            // labels of 1-63 characters. That rejects IPv6 brackets, non-ASCII hosts and a
-            // trailing dot.
-            if (uri.Scheme != Uri.UriSchemeHttps && !(AllowInsecureLoopback && uri.IsLoopback) || uri.AbsolutePath != "/" || uri.Query.Length > 0 || uri.Fragment.Length > 0 || !string.IsNullOrEmpty(uri.UserInfo) || uri.Host.StartsWith('-') || uri.Host.EndsWith('-') || uri.Host.Contains("--", StringComparison.Ordinal) || Array.Exists(uri.Host.Split('.'), static label => label.Length is < 1 or > 63) || uri.Host.Any(static c => !char.IsAsciiLetterOrDigit(c) && c is not ('.' or '-'))) { throw new InvalidOperationException("Vault:PublicOrigin is invalid; use https, or loopback http only with AllowInsecureLoopback."); }
-            // Ciphertext travels base64-encoded, which adds a third, plus 256 KiB of envelope
-            // headroom. For example, 768 KiB of ciphertext needs a MaxRequestBytes of at least
-            // 786432 * 4 / 3 + 262144 = 1310720. The range checks come first, and short-circuiting
-            // keeps the int multiply from overflowing.
-            if (MaxRequestBytes is < 8192 or > 16 * 1024 * 1024 || MaxCiphertextBytes is < 1024 or > 15 * 1024 * 1024 || MaxCiphertextBytes * 4 / 3 + 262144 > MaxRequestBytes) { throw new InvalidOperationException("Request limits leave no safe signed-envelope headroom."); }
-            if (MaxResourcesPerScope is < 1 or > 250000 || MaxScopesPerIdentity is < 1 or > 100000 || MaxOpenInvitationsPerActor is < 1 or > 100000 || MaxPendingGrantsPerIdentity is < 1 or > 100000 || MaxRelationshipsPerIdentity is < 1 or > 500000) { throw new InvalidOperationException("Resource and relationship bounds are invalid."); }
-            if (PasswordMemoryBytes is < 8 * 1024 * 1024 or > 256 * 1024 * 1024 || PasswordSlowHashPermits is < 1 or > 8) { throw new InvalidOperationException("Password memory must be 8-256 MiB and slow-hash permits 1-8."); }
-        }
-    }
-    public sealed record Session(string IdentityId, string Actor, string[] ScopeIds, bool Admin, bool Organizations, bool OrganizationsLegacy, bool OrganizationAuth, bool MemberSecurity, bool DeviceSecurity, bool RecoveryOwnership, bool AnyOrganizationMutation, bool MemberGovernance, bool CustodyReassign, bool SharingCancel, bool Access, bool GovernanceAudit, string ConfiguredAuthorLinkRule);
-}
-
 public class Program
 {
     public static void Main(string[] args)

@@ -8,7 +8,7 @@ public record Resource(
     string Id,
     string ScopeId,
     string Kind,
-    string ParentId,
+    string? ParentId,
     bool Restricted,
     string Ciphertext,
     long Revision,

@@ -12,7 +12,7 @@ public sealed partial class VaultService
         Require.That(g.SenderId == s.IdentityId || Rights(tx, s.IdentityId, resource).Contains("owner"), "owner_or_issuer_required", 403);
         // Recovery grants need administrative MFA, and a missing code is passed as an empty
         // string.
-        if (g.Rights.Contains("recovery")) ahq.AdministrativeMfa(tx, s.IdentityId, code ?? "");
+        if (g.Rights.Contains("recovery")) auth.AdministrativeMfa(tx, s.IdentityId, code ?? "");
         // Revocation is refused while the recipient is custodian of any live resource that
         // inherits from the granted resource, so custody has to be moved before access can be
         // removed.
@@ -48,7 +48,7 @@ public sealed partial class VaultService
         // share or owner, covers the child's rights and is itself renewable.
         return parent != null && parent.RecipientId == grant.SenderId && (parent.Rights.Contains("share") || parent.Rights.Contains("owner")) && SupportingRights(tx, parent, resource).IsSupersetOf(grant.Rights) && GrantRenewable(tx, parent, seen);
     }
-    public object Rotate(Session s, SignedRequest req) => Mutate(s, req, "keys.rotate", (tx, a) =>
+    public object Rotate(Session s, SignedRequest req) => Mutate<object>(s, req, "keys.rotate", (tx, a) =>
     {
         RotationData d = Data<RotationData>(a); Require.That(d.Resources.Length is > 0 and <= 200, "invalid_rotation_batch", 400);
         HashSet<string> ids = d.Resources.Select(r => r.Id).ToHashSet(); Require.That(ids.Count == d.Resources.Length, "duplicate_resource", 400);
@@ -101,15 +101,15 @@ public sealed partial class VaultService
         Require.That((old?.Revision ?? 0) == d.BaseRevision, "revision_conflict", 409);
         Backup b = new(s.IdentityId, d.Ciphertext, d.BaseRevision + 1, a.Signed); tx.Put("backup", s.IdentityId, s.IdentityId, b); return b;
     });
-    public object GetBackup(Session s) { Auth.Control(s); return ahp.Run(tx => tx.Need<Backup>("backup", s.IdentityId)); }
-    public object Devices(Session s) { Auth.Control(s); return ahp.Run(tx => tx.List<Device>("device", s.IdentityId)); }
+    public object GetBackup(Session s) { Auth.Control(s); return store.Run(tx => tx.Need<Backup>("backup", s.IdentityId)); }
+    public object Devices(Session s) { Auth.Control(s); return store.Run(tx => tx.List<Device>("device", s.IdentityId)); }
     /// <summary>
     /// Every session of the revoked device is removed along with the device flag.
     /// </summary>
     public object RevokeDevice(Session s, SignedRequest req) => Mutate(s, req, "device.revoke", (tx, a) => { IdData d = Data<IdData>(a); Device x = tx.Need<Device>("device", s.IdentityId + ":" + d.Id); tx.Put("device", s.IdentityId + ":" + d.Id, s.IdentityId, x with { Revoked = true }); foreach (Session other in tx.List<Session>("session", s.IdentityId).Where(x => x.DeviceId == d.Id)) tx.Remove("session", other.Id); return new { ok = true }; });
     public object RenewDevice(Session s, SignedRequest req) => Mutate(s, req, "device.renew", (tx, a) =>
     {
-        Certificate cert = ahq.Certificate(Data<DeviceRenewalData>(a).Certificate, true); Device old = tx.Need<Device>("device", s.IdentityId + ":" + s.DeviceId);
+        Certificate cert = auth.Certificate(Data<DeviceRenewalData>(a).Certificate, true); Device old = tx.Need<Device>("device", s.IdentityId + ":" + s.DeviceId);
         Require.That(!old.Revoked && old.Expires > Crypto.Now, "device_revoked_or_expired", 401); Require.That(cert.IdentityId == s.IdentityId && cert.DeviceId == s.DeviceId && cert.OrganizationId == old.OrganizationId, "wrong_device_binding", 403);
         Require.That(cert.RootKey == tx.Need<User>("user", s.IdentityId).RootKey, "wrong_identity", 403); Require.That(cert.AuthKey == old.AuthKey && cert.ContentKey == old.ContentKey, "device_keys_immutable", 409);
         // Renewal must keep the issued-at time of the existing certificate, so only the expiry can
@@ -236,7 +236,7 @@ public sealed partial class VaultService
         scopes.Add("personal-" + identity);
         return scopes;
     }
-    public object Directory(Session s, string identity) => ahp.Run(tx =>
+    public object Directory(Session s, string identity) => store.Run(tx =>
     {
         User user = tx.Need<User>("user", identity);
         // Each side adds its own personal scope, and those never match for different identities.
@@ -267,9 +267,8 @@ public sealed partial class VaultService
                 < ' ' => output.Append("\\u").Append(((int)ch).ToString("x4", CultureInfo.InvariantCulture)), _ => output.Append(ch) };
         return output.Append('"').ToString();
     }
-    private sealed partial record PendingInvite(string Issuer, string Recipient, string Role, long Expires, bool Invalidated);
     /// <summary>
     /// A null resolvable set never matches.
     /// </summary>
-    private static bool ResolvesKnownReference(string? reference, ref Matching matching) => reference != null && matching.resolvable != null && matching.resolvable.Contains(reference);
+    private static bool ResolvableRevocationRef(IReadOnlySet<string>? resolvable, string? reference) => reference != null && resolvable != null && resolvable.Contains(reference);
 }

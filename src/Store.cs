@@ -38,7 +38,7 @@ CREATE INDEX IF NOT EXISTS IX_Changes_Object ON Changes(scopeId,kind,objectId,au
     /// Without applyScope this only lists candidates. With it, exactly one listed candidate is
     /// archived.
     /// </summary>
-    public object ReservedScopeMigration(string? applyScope=null) => Run(tx=>
+    public object ReservedScopeMigration(string? applyScope=null) => Run<object>(tx=>
     {
         var routed=tx.OrganizationRoutedScopes();
         // A candidate is a "personal-" id with an identity suffix that is either recorded as an

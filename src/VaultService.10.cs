@@ -14,7 +14,7 @@ public sealed partial class VaultService
 		Require.That(d.Role is "member" or "admin", "invalid_role", 400);
 		// Admin invitations need full admin rights and an administrative MFA check. A missing code
 		// is passed on as an empty string.
-		if (d.Role == "admin") { Admin(tx, s.IdentityId, d.ScopeId, true); ahq.AdministrativeMfa(tx, s.IdentityId, code ?? ""); }
+		if (d.Role == "admin") { Admin(tx, s.IdentityId, d.ScopeId, true); auth.AdministrativeMfa(tx, s.IdentityId, code ?? ""); }
 		// Expiry must be in the future and at most 7 days plus 30 seconds ahead. With Now = 1000,
 		// valid values run from 1001 to 605830. The token hash must decode to 32 bytes.
 		Require.That(d.Expires > Crypto.Now && d.Expires <= Crypto.Now + 7 * 24 * 3600 + 30 && Crypto.Decode(d.TokenHash).Length == 32, "invalid_invitation", 400);
@@ -39,7 +39,7 @@ public sealed partial class VaultService
 		tx.Put("authority", a.Id, d.ScopeId, new AuthorityStatement(a.Id, d.ScopeId, a.Signed, a.Device.Certificate));
 		return invite;
 	});
-	public object Invitations(Session s) { Auth.Control(s); return ahp.Run(tx => tx.LookupAll<Invite>("invite-recipient", s.IdentityId).Where(i => !i.Consumed && i.Expires > Crypto.Now).Select(i => { var d = JsonSerializer.SerializeToElement(i, Store.Json).EnumerateObject().ToDictionary(p => p.Name, p => (object)p.Value); var authority = Head(tx, i.ScopeId); d["authorityRevision"] = authority.Revision; d["authorityHead"] = authority.Head; d["certificate"] = InvitationCertificate(tx, i.Proof); return d; }).ToArray()); }
+	public object Invitations(Session s) { Auth.Control(s); return store.Run(tx => tx.LookupAll<Invite>("invite-recipient", s.IdentityId).Where(i => !i.Consumed && i.Expires > Crypto.Now).Select(i => { var d = JsonSerializer.SerializeToElement(i, Store.Json).EnumerateObject().ToDictionary(p => p.Name, p => (object)p.Value); var authority = Head(tx, i.ScopeId); d["authorityRevision"] = authority.Revision; d["authorityHead"] = authority.Head; d["certificate"] = InvitationCertificate(tx, i.Proof); return d; }).ToArray()); }
 	private static string? InvitationCertificate(Store.Tx tx, string proof) {
 		// The lookup key is `iss:sub:jti` from the proof. A journal entry takes precedence over a
 		// stored authority statement.
@@ -66,7 +66,7 @@ public sealed partial class VaultService
 		// hash still count as taken in `CreateInvite`.
 		tx.Put("invite", invite.Id, invite.ScopeId, invite with { Consumed = true }); return new { cancelled = true };
 	});
-	public object Resources(Session s, string scope, string? after = "", int limit = 40) => ahp.Run(tx =>
+	public object Resources(Session s, string scope, string? after = "", int limit = 40) => store.Run(tx =>
 	{
 		// Page size must be between 1 and 100.
 		Auth.Access(tx, s, scope); NeedScope(tx, s.IdentityId, scope); Require.That(limit is > 0 and <= 100, "invalid_limit", 400);
@@ -94,8 +94,8 @@ public sealed partial class VaultService
 		if (output.Count > 0 && s.OrganizationId == scope) ObserveOrganization(tx, scope, s.IdentityId, s.DeviceId, "resource.page-authorized", cursor, visibleIds.ToArray());
 		return new { resources = output, after = cursor, moreAvailable = more };
 	});
-	public object Resource(Session s, string id) => ahp.Run(tx => { var resource = NeedResource(tx, s.IdentityId, id, "read"); Auth.Access(tx, s, resource.ScopeId); if (s.OrganizationId == resource.ScopeId) ObserveOrganization(tx, resource.ScopeId, s.IdentityId, s.DeviceId, "resource.read-authorized", resource.Id); return new { resource = DisclosedResource(tx, s, WithEpochProof(tx, resource)), rights = Rights(tx, s.IdentityId, resource) }; });
-	public object Revision(Session s, string id, long revision) => ahp.Run(tx =>
+	public object Resource(Session s, string id) => store.Run(tx => { var resource = NeedResource(tx, s.IdentityId, id, "read"); Auth.Access(tx, s, resource.ScopeId); if (s.OrganizationId == resource.ScopeId) ObserveOrganization(tx, resource.ScopeId, s.IdentityId, s.DeviceId, "resource.read-authorized", resource.Id); return new { resource = DisclosedResource(tx, s, WithEpochProof(tx, resource)), rights = Rights(tx, s.IdentityId, resource) }; });
+	public object Revision(Session s, string id, long revision) => store.Run(tx =>
 	{
 		var current = NeedResource(tx, s.IdentityId, id, "read"); Auth.Access(tx, s, current.ScopeId);
 		// Revisions that were never stored directly are rebuilt from key-rotation entries in the
@@ -121,7 +121,7 @@ public sealed partial class VaultService
 		var result = Mutate(s, request, "resource.write", (tx, a) => Save(tx, s, a, Data<WriteData>(a), false));
 		// The result is passed through JSON to obtain a `Resource` for disclosure.
 		var raw = System.Text.Json.JsonSerializer.Deserialize<Resource>(System.Text.Json.JsonSerializer.SerializeToElement(result, Store.Json), Store.Json)!;
-		result = ahp.Run(tx => DisclosedResource(tx, s, raw));
+		result = store.Run(tx => DisclosedResource(tx, s, raw));
 		var element = System.Text.Json.JsonSerializer.SerializeToElement(result, Store.Json);
 		// Responses larger than `MaxAuthorityStatementBytes` are reduced to id and revision only.
 		return System.Text.Encoding.UTF8.GetByteCount(element.GetRawText()) <= MaxAuthorityStatementBytes ? result : new { resource = new { id = element.GetProperty("id").GetString(), revision = element.GetProperty("revision").GetInt64() } };
@@ -147,7 +147,7 @@ public sealed partial class VaultService
 			Require.That(d.BaseRevision == 0 && d.Epoch == 1 && !d.Deleted, "invalid_initial_revision", 400);
 			// The cap is the smaller of the configured and built-in limits, and only non-deleted
 			// resources count.
-			Require.That(tx.List<Resource>("resource", d.ScopeId).Count(r => !r.Deleted) < Math.Min(ServerPolicy.Configuration(tx).MaxResourcesPerScope, ahr.MaxResourcesPerScope), "resource_limit", 409);
+			Require.That(tx.List<Resource>("resource", d.ScopeId).Count(r => !r.Deleted) < Math.Min(ServerPolicy.Configuration(tx).MaxResourcesPerScope, options.MaxResourcesPerScope), "resource_limit", 409);
 			// A group needs `owner` on its parent and a record needs `addrecord`. The depth counts
 			// the parent chain and must stay below `CoverageWindow`.
 			if (d.ParentId != null) { var parent = NeedResource(tx, s.IdentityId, d.ParentId, d.Kind == "group" ? "owner" : "addrecord", false); Require.That(parent.ScopeId == d.ScopeId && parent.Kind == "group", "invalid_parent", 400); if (scope.Kind == "organization") Require.That(CurrentAccessProtocol(tx, parent) == 2, "access_protocol_rotation_required", 409); var depth = 1; for (var node = parent; node.ParentId != null; node = tx.Need<Resource>("resource", node.ParentId)) Require.That(++depth < CoverageWindow, "hierarchy_depth_limit", 409); }
@@ -194,82 +194,30 @@ public sealed partial class VaultService
 	/// History is custodian-only. The byte budget starts at 1024 to leave room for the envelope,
 	/// caps pages at 12 MiB, and always admits the first revision.
 	/// </summary>
-	public object History(Session s, string id, long after = 0, int limit = 40) => ahp.Run(tx => { var resource = NeedResource(tx, s.IdentityId, id, "read"); Auth.Access(tx, s, resource.ScopeId); Require.That(Rights(tx, s.IdentityId, resource).Contains("read") && Custodian(tx, resource) == s.IdentityId, "history_requires_key_custodian", 403); Require.That(after >= 0 && limit is > 0 and <= 100, "invalid_cursor", 400); var output = new List<Resource>(); long bytes = 1024; var cursor = after; var more = false; foreach (var r in tx.List<Resource>("revision", id).Where(r => r.Revision > after).OrderBy(r => r.Revision)) { var encoded = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(r, Store.Json).Length; if (output.Count > 0 && (output.Count >= limit || bytes + encoded > 12 * 1024 * 1024L)) { more = true; break; } output.Add(DisclosedResource(tx, s, r)); bytes += encoded; cursor = r.Revision; } if (output.Count > 0 && s.OrganizationId == resource.ScopeId) ObserveOrganization(tx, resource.ScopeId, s.IdentityId, s.DeviceId, "resource.history-authorized", resource.Id); return new { revisions = output, after = cursor, moreAvailable = more }; });
+	public object History(Session s, string id, long after = 0, int limit = 40) => store.Run(tx => { var resource = NeedResource(tx, s.IdentityId, id, "read"); Auth.Access(tx, s, resource.ScopeId); Require.That(Rights(tx, s.IdentityId, resource).Contains("read") && Custodian(tx, resource) == s.IdentityId, "history_requires_key_custodian", 403); Require.That(after >= 0 && limit is > 0 and <= 100, "invalid_cursor", 400); var output = new List<Resource>(); long bytes = 1024; var cursor = after; var more = false; foreach (var r in tx.List<Resource>("revision", id).Where(r => r.Revision > after).OrderBy(r => r.Revision)) { var encoded = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(r, Store.Json).Length; if (output.Count > 0 && (output.Count >= limit || bytes + encoded > 12 * 1024 * 1024L)) { more = true; break; } output.Add(DisclosedResource(tx, s, r)); bytes += encoded; cursor = r.Revision; } if (output.Count > 0 && s.OrganizationId == resource.ScopeId) ObserveOrganization(tx, resource.ScopeId, s.IdentityId, s.DeviceId, "resource.history-authorized", resource.Id); return new { revisions = output, after = cursor, moreAvailable = more }; });
 	public object GrantOffer(Session s, SignedRequest req, string? code = null) => Mutate(s, req, "grant.offer", (tx, a) =>
 	{
 		// A grant may carry at most six rights.
-		var d = Data<GrantData>(a); Cipher(d.Envelope); var resource = tx.Need<Resource>("resource", d.ResourceId); Require.Id(d.Id); Require.That(d.Rights.Length <= 6, "invalid_grant_rights", 400);
-		var recipient = GrantRecipient(tx, d.RecipientId); if (d.RecipientKind == "member") RequireApprovedMemberKeys(tx, d.ScopeId, d.RecipientId, a.Signed);
-		if (d.ServiceKind != null) {
-			Require.That(d.RecipientKind == "service" && recipient?.Kind == "service" && recipient.ParentId == s.IdentityId && recipient.Active, "service_grant_requires_direct_delegated_recipient", 403);
-			// A service grant carries exactly one right, either read or write.
-			Require.That(d.Rights.Length == 1 && d.Rights[0] is "read" or "write", "invalid_service_rights", 400);
-			Require.That(tx.Get<User>("user", s.IdentityId)?.VerifiedMfaCredentialId != null, "mfa_required_to_authorize_service_grant", 409);
-		}
-		var agreement = Agreement(tx, s.IdentityId, a.Device.Identity, d.AgreementProof);
-		var scope = tx.Need<Scope>("scope", d.ScopeId);
+		var d = Data<GrantData>(a); Cipher(d.Offer); Require.Id(d.Id); Require.Id(d.RecipientId); Require.That(d.Rights.Length <= 6, "invalid_grant_rights", 400);
+		Require.That(tx.Get<Grant>("grant", d.Id) is null, "id_exists", 409);
+		var resource = NeedResource(tx, s.IdentityId, d.ResourceId, "share"); var scope = tx.Need<Scope>("scope", resource.ScopeId);
 		RequireVerifiedRecipient(tx, scope, d.RecipientId);
 		// Personal scopes only accept owner grants.
 		if (scope.Kind == "personal") Require.That(d.Rights.Contains("owner"), "personal_owner_grant_required", 400);
-		if (resource.RotationRequired) {
-			Grant? journal = JournalRotationGrant(tx, a, d, false);
-			// While a rotation is pending and no journal grant applies, only an existing grant can
-			// be offered again. It must come from the same sender, go to the same recipient and be
-			// at the current epoch.
-			if (journal is null) { Require.That(resource.Epoch == d.Epoch, "resource_rotation_required", 409); Require.That(tx.List<Grant>("grant", resource.ScopeId).Any(g => g.SenderId == s.IdentityId && g.ResourceId == resource.Id && g.RecipientId == d.RecipientId && g.Epoch == resource.Epoch && ActiveSupport(resource, g) && AdministrativeMfaCovers(tx, g, code)), "customary_grant_required", 409); }
-			else Require.That(journal.Epoch == d.Epoch, "resource_rotation_required", 409);
-		}
-		else Require.That(resource.Epoch == d.Epoch, "stale_grant_epoch", 409);
-		Require.That(ActiveSupportChain(tx, resource), "grant_authority_changed", 409);
-		Require.That(d.RecipientKind != "member" || GrantRecipient(tx, d.RecipientId) is { Active: true }, "recipient_revoked", 409);
-		if (d.IndividuallyAuthorized == true) RequireDirectAdministrativeMfa(tx, s, d, code);
-		else if (d.ServiceKind == null) Require.That(TrustedVerifiedRightsGrant(tx, s, d), "trusted_grants_must_follow_verified_rights", 409);
-		var prior = tx.List<Grant>("grant", resource.ScopeId).Where(g => g.ResourceId == resource.Id && g.RecipientId == resource.Id && (g.RecipientKind ?? (g.RecipientId.StartsWith("group-", StringComparison.Ordinal) ? "group" : g.RecipientId.StartsWith("service-", StringComparison.Ordinal) ? "service" : "member")) == "group" && g.RecipientId == d.RecipientId && ActiveSupport(resource, g)).OrderByDescending(g => g.Epoch).FirstOrDefault();
-		Require.That(prior == null || Rights(tx, s.IdentityId, resource).Contains("read"), "direct_grant_required", 403);
-		if (prior != null) Require.That(d.Rights.Contains("read") && prior.Rights.Where(IsAccessRight).All(d.Rights.Contains) && ComparableSigners(tx, prior.SenderId, s.IdentityId, resource.ScopeId), "support_narrows_group_grant", 403);
-		if (ServerPolicy.Completeness(tx) == "complete" || resource.ProtocolVersion != null) Require.That(d.CompletenessSnapshot?.Complete == true && Save(tx, resource, d.CompletenessSnapshot, true) == resource.Id, "incomplete_grant_snapshot", 409);
+		Require.That(!resource.RotationRequired, "resource_rotation_required", 409); Require.That(resource.Epoch == d.Epoch, "stale_grant_epoch", 409);
 		Require.That(!d.Rights.Contains("share") || resource.Kind == "group", "record_cannot_delegate_sharing", 400);
-		Require.That(d.SenderWrap == null || d.RecipientKind == "member", "service_boundary_wrap_requires_member_recipient", 400);
-		if (d.ScopeId != resource.ScopeId) Require.That(tx.Get<Member>("member", $"{d.ScopeId}:{s.IdentityId}")?.Role == "admin", "target_admin_required", 403);
-		WrapPolicy.Require(resource.ProtocolVersion, resource.Kind == "record" ? "record" : "group", d.Rights.Contains("read") ? s.IdentityId : null, d.RecipientKind, d.RecipientKind == "group" ? d.RecipientId : null, d.Wrap?.Envelope);
-		// This depends on the submitted order. When "read" is not the last right, the stricter
-		// successor-recovery conditions apply.
-		if (d.Rights.IndexOf("read") is var read && read >= 0 && read < d.Rights.Length - 1) Require.That(resource.ProtocolVersion == WrapPolicy.ProtocolVersion && d.Rights.Contains("recovery") && d.Rights.Last() is "owner" or "share" && resource.Restricted && resource.Kind == "group" && ServerPolicy.SuccessorRotationRecovery(tx), "elevated_read_requires_v2_successor_recovery", 409);
-		var ancestors = new List<(Resource Container, string Wrapper)>{ (resource, s.IdentityId) }; string? current = resource.ParentId;
-		// The walk stops at the first restricted ancestor and is capped at 64 levels. The direct
-		// parent is used as stored, and higher ancestors carry their epoch proof.
-		for (var depth = 1; current != null; depth++) { Require.That(depth < 64, "hierarchy_depth_limit", 409); var ancestor = tx.Need<Resource>("resource", current); ancestors.Add((current == resource.ParentId ? ancestor : WithEpochProof(tx, ancestor), Custodian(tx, ancestor))); current = ancestor.Restricted ? null : ancestor.ParentId; }
-		var byContainer = new Dictionary<string, Wrap>();
-		// Witnesses must name exactly the resource and each ancestor, each mapped to its current
-		// epoch certificate.
-		if (d.Wrap is not null) { var expected = new[] { (resource.Id, resource.EpochCertificate, resource.Epoch) }.Concat(ancestors.Skip(1).Select(x => (x.Container.Id, x.Container.EpochCertificate, x.Container.Epoch))).ToArray(); Require.That(d.Wrap.Witnesses is not null && d.Wrap.Witnesses.Count == expected.Length && expected.Select(e => d.Wrap.Witnesses![e.Id]).SequenceEqual(expected.Select(e => e.EpochCertificate)), "stale_epoch_witness", 409); byContainer[resource.Id] = d.Wrap; }
-		if (d.SenderWrap != null && !SameWrapperScope(tx, s.IdentityId, d.RecipientId)) { Require.That(resource.ParentId == null || resource.Restricted, "service_boundary_requires_restricted_ancestor", 409); Require.That(byContainer.TryAdd(resource.Id, d.SenderWrap), "duplicate_service_capability", 409); }
-		foreach (var item in d.AdditionalWraps ?? [])
-		{
-			Cipher(item.Envelope); var container = tx.Need<Resource>("resource", item.ResourceId); Require.That(container.ScopeId == d.ScopeId && IsSelfOrAncestor(tx, container.Id, resource.Id) && !container.Deleted, "invalid_sender_wrap_container", 400);
-			var item2 = item.Wrap ?? item.SenderWrap!;
-			Require.That(byContainer.TryAdd(container.Id, item2) && item2.Supporter == ancestors.First(x => x.Container.Id == container.Id).Wrapper && item2.Witnesses is null, "invalid_multiple_wrap_capability", 400);
-		}
-		// A resource with a parent needs more than one wrap, otherwise the change requires a
-		// subtree rotation.
-		if (resource.ParentId != null && byContainer.Count == 1) throw new ApiError(409, "membership_change_requires_subtree_rotation");
-		var delegatedGroupChain = resource.Kind == "group" && ancestors.Skip((resource.Restricted ? 0 : Math.Min(1, ancestors.Count)) + 1).Any(x => x.Wrapper != x.Container.OwnerId);
-		foreach (var item in ancestors) { var privileged = item.Container == resource ? d.Rights.Contains("read") && (!delegatedGroupChain || item.Container.ParentId != null || resource.Restricted) : item.Wrapper == item.Container.OwnerId; Require.That(privileged == byContainer.ContainsKey(item.Container.Id), "agreement_key_wrap_required", 400); if (privileged) item.Container.RequireProtocol(0, 1, 2); }
-		foreach (var wrap in byContainer) { WrapPolicy.Require(tx.Need<Resource>("resource", wrap.Key).ProtocolVersion, "ancestor", wrap.Value.Supporter, d.RecipientKind, null, wrap.Value.Envelope); Require.That(wrap.Value.Witnesses is not null || wrap.Key == resource.Id, "ancestor_wrap_requires_epoch_witness", 400); if (wrap.Value.Witnesses is not null) Require.That(wrap.Value.Witnesses.Count == tx.Need<Resource>("resource", wrap.Key).Epoch && wrap.Value.Witnesses[wrap.Key] == tx.Need<Resource>("resource", wrap.Key).EpochCertificate, "stale_ancestor_epoch_witness", 409); }
-		if (d.RecipientKind == "member") Require.That(!byContainer.ContainsKey(resource.Id), "member_self_wrap_forbidden", 400);
-		var selfWrap = byContainer.TryGetValue(resource.Id, out var checkedSelfWrap) ? checkedSelfWrap : null;
 		// Rights are stored without duplicates and sorted ordinally.
-		var effectiveRights = d.Rights.Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToList();
-		// Picks the one exact rights set the offer must match, given the boundary, kind, owner and
-		// recovery rights.
-		var required = resource.Restricted && resource.ParentId != null ? d.Rights.Contains("recovery") ? RecoveryRights : d.Rights.Contains("deleterecord") ? d.Rights.Contains("editrecord") ? RecordDeleteRights : RecordDeleteOnly : throw new ApiError(409, "membership_change_requires_subtree_rotation") : resource.Kind == "group" ? d.Rights.Contains("owner") ? GroupRights : d.Rights.Contains("recovery") ? RecoveryRights : GroupRights : d.Rights.Contains("owner") ? RecordRights : d.Rights.Contains("recovery") ? RecordRecoveryRights : RecordRights;
-		Require.That(true && d.Rights.Contains("read") == (selfWrap is not null) && effectiveRights.ToHashSet().SetEquals(required), "incomplete_grant_rights", 400);
-		var grant = new Grant(d.Id, d.ScopeId, d.ResourceId, s.IdentityId, d.RecipientId, [.. effectiveRights], d.Envelope, a.Signed, d.SenderWrap, "pending",
-			a.Data.TryGetProperty("agreementKind", out var kind) ? kind.GetString() : null, kind.ValueKind == JsonValueKind.Number ? (int?)kind.GetInt32() : null, d.Epoch, Crypto.Text(a.Data, "agreementProof"), selfWrap?.Witnesses?[d.ResourceId] ?? resource.EpochCertificate, selfWrap?.Envelope,
-			d.AdditionalWraps?.FirstOrDefault(w => w.ResourceId == d.ScopeId)?.Wrap?.Envelope ?? d.AdditionalWraps?.FirstOrDefault(w => w.ResourceId == d.ScopeId)?.SenderWrap?.Envelope, selfWrap?.Supporter, selfWrap?.ForContainerKey == true, d.RecipientKind ?? (d.RecipientId.StartsWith("group-", StringComparison.Ordinal) ? "group" : d.RecipientId.StartsWith("service-", StringComparison.Ordinal) ? "service" : "member"), $"{s.IdentityId}:{a.Device.Name}:{a.Device.Identity[..16]}",
-			[.. (d.AdditionalWraps ?? []).GroupBy(w => w.ResourceId).Select(g => (g.Key, g.Select(w => w.Wrap?.Envelope ?? w.SenderWrap!.Envelope).Order(StringComparer.Ordinal).ToArray()))], d.ExpiresAt);
+		string[] rights = [.. d.Rights.Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal)];
+		Require.That(rights.All(r => r == "recovery" || (resource.Kind == "group" ? GroupRights : RecordRights).Contains(r)), "invalid_grant_rights", 400);
+		var grant = new Grant(d.Id, scope.Id, resource.Id, s.IdentityId, d.RecipientId, rights, d.Offer, a.Signed, d.ParentGrantId, Epoch: d.Epoch, ExpiresAt: d.ExpiresAt, TeamId: d.TeamId, Justification: d.Justification, TeamRevision: d.TeamRevision);
+		// The sender must hold every offered right, and the parent grant must still support them.
+		Require.That(Rights(tx, s.IdentityId, resource).IsSupersetOf(rights), "resource_forbidden", 403); Require.That(GrantRenewable(tx, grant, []), "grant_authority_changed", 409);
+		// Recovery grants need administrative MFA, and a missing code is passed as an empty
+		// string.
+		if (rights.Contains("recovery")) auth.AdministrativeMfa(tx, s.IdentityId, code ?? "");
+		if (d.HistoryPolicy != null) RequireFreshSharingBoundary(tx, s, resource, d);
 		// The event is addressed to the recipient.
-		tx.Put("grant", grant.Id, grant.ScopeId, grant); tx.Emit(d.ScopeId, "grant", grant.Id, d.RecipientId, grant); return DisclosedGrant(tx, s, grant, false);
+		tx.Put("grant", grant.Id, grant.ScopeId, grant); tx.Emit(grant.ScopeId, "grant", grant.Id, grant.RecipientId, grant); return DisclosedGrant(tx, s, grant, false);
 	});
 	private System.Collections.Generic.HashSet<string> SupportingRights(Store.Tx tx, Grant grant, Resource resource) {
 		// A grant from another scope never supports the resource.
@@ -294,7 +242,7 @@ public sealed partial class VaultService
 		var scopes = tx.IndexedScopes("grant-identity", s.IdentityId).Append("personal-" + s.IdentityId).Distinct();
 		return scopes.Where(id => tx.Get<Scope>("scope", id)?.Kind == "personal").SelectMany(id => tx.List<Grant>("grant", id));
 	}
-	public object Grants(Session s, string? after = "", int limit = 40) => ahp.Run(tx =>
+	public object Grants(Session s, string? after = "", int limit = 40) => store.Run(tx =>
 	{
 		// Cursors longer than 128 characters are refused.
 		Require.That(limit is > 0 and <= 100 && (after?.Length ?? 0) <= 128, "invalid_cursor", 400);

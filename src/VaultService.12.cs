@@ -5,6 +5,15 @@ using System.Text.Json;
 namespace PasswordVault.Server;
 public sealed partial class VaultService{
     /// <summary>
+    /// Events after the given sequence that are addressed to everyone or to the caller; resource
+    /// events only where the caller may read the resource.
+    /// </summary>
+    public object Changes(Session s,string scope,long after,int limit)=>store.Run(tx=>{
+        Auth.Access(tx,s,scope);NeedScope(tx,s.IdentityId,scope);Require.That(after>=0&&limit is>0 and<=500,"invalid_limit",400);
+        var events=tx.Changes(scope,after,limit);
+        return new{events=events.Where(e=>(e.Audience=="*"||e.Audience==s.IdentityId)&&(e.Kind!="resource"||tx.Get<Resource>("resource",e.ObjectId) is{}r&&(Rights(tx,s.IdentityId,r).Contains("read")||RotationRead(tx,s.IdentityId,r)))).Select(e=>new{e.Sequence,e.Kind,e.ObjectId,payload=JsonSerializer.Deserialize<JsonElement>(e.Payload)}).ToArray(),next=events.Count>0?events[^1].Sequence:after,more=events.Count==limit};});
+    public object Authorization(Session s,string scope,int after,string? snapshot,bool proofRefs)=>store.Run(tx=>AuthorizationPage(tx,s,scope,after,proofRefs,snapshot));
+    /// <summary>
     /// Returns the page of authorization items starting at index after. A non-null snapshot must
     /// equal the fingerprint of the full item list, so a client paging through sees one consistent
     /// set.
@@ -85,7 +94,7 @@ public sealed partial class VaultService{
         var items=new List<(string group,object? item)>();
         // Entries that DisclosedAuthority returns as null still take a slot and count toward the
         // fingerprint. Only non-null ones are resolvable.
-        var entries=tx.List<AuthorityEntry>("authority-entry",scopeId).OrderBy(x=>x.Seq).Select(x=>(entry:x,disclosed:(object?)DisclosedAuthority(tx,s,scope,x,disclosedGrantIds))).ToList();
+        var entries=tx.List<AuthorityEntry>("authority-entry",scopeId).OrderBy(x=>x.Revision).Select(x=>(entry:x,disclosed:(object?)DisclosedAuthority(tx,s,scope,x,disclosedGrantIds))).ToList();
         var resolvable=entries.Where(x=>x.disclosed!=null).Select(x=>x.entry.Id).ToHashSet(StringComparer.Ordinal);
         items.AddRange(entries.Select(x=>("statements",x.disclosed)));
         items.AddRange(legacy.Select(x=>("legacyStatements",(object?)x)));
@@ -125,7 +134,7 @@ public sealed partial class VaultService{
         // after equal to the count is allowed and yields an empty final page.
         Require.That(after<=items.Count,"invalid_cursor",400);
         var page=new Dictionary<string,object?>{
-            ["maxRequestBytes"]=ahr.MaxRequestBytes,
+            ["maxRequestBytes"]=options.MaxRequestBytes,
             ["authorityProtocol"]=3,
             ["authorityProtocol3Enforced"]=true,
             ["maxAuthorityStatementBytes"]=MaxAuthorityStatementBytes,

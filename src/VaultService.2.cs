@@ -50,7 +50,7 @@ public sealed partial class VaultService
      var signed=Crypto.Verify(proof,device.ContentKey,"pv-action+jwt");
      // The rotation proof may be issued at most 30 after the outer action's iat, and its lifetime
      // is bounded by 300.
-     Require.That(Crypto.Hash(proof)==hash&&Crypto.Text(signed,"iss")==session.IdentityId&&Crypto.Text(signed,"jti")==id&&Crypto.Text(signed,"op")=="keys.rotate"&&Crypto.Text(signed,"aud")==ahr.PublicOrigin+"/v1"&&device.OrganizationId==session.OrganizationId&&Crypto.Number(signed,"iat")<=Crypto.Number(Crypto.Peek(action.Signed),"iat")+30&&Crypto.HasBoundedLifetime(Crypto.Number(signed,"iat"),Crypto.Number(signed,"exp"),300),"rotation_identity_mismatch",409);
+     Require.That(Crypto.Hash(proof)==hash&&Crypto.Text(signed,"iss")==session.IdentityId&&Crypto.Text(signed,"jti")==id&&Crypto.Text(signed,"op")=="keys.rotate"&&Crypto.Text(signed,"aud")==options.PublicOrigin+"/v1"&&device.OrganizationId==session.OrganizationId&&Crypto.Number(signed,"iat")<=Crypto.Number(Crypto.Peek(action.Signed),"iat")+30&&Crypto.HasBoundedLifetime(Crypto.Number(signed,"iat"),Crypto.Number(signed,"exp"),300),"rotation_identity_mismatch",409);
      var data=signed.GetProperty("data");var pending=Crypto.Data<RotationData>(signed);
      // Resource ids are compared as ordinal-sorted sequences, so request order does not matter.
      // With the distinct check above, this requires the same set.
@@ -68,7 +68,7 @@ public sealed partial class VaultService
      return new{accepted=true,rotationId=id,rotationHash=hash};
     });
     public object UpgradeAuthorization(Session session,SignedRequest request,string code)=>Mutate(session,request,"organization.authorization-upgrade",(tx,action)=>{
-     ValidateAuthorityProtocolMarker(action.Data);var scope=Crypto.Text(action.Data,"scopeId");var state=tx.Need<Scope>("scope",scope);if(state.Kind=="organization")Admin(tx,session.IdentityId,scope,true);else Require.That(state.Kind=="personal"&&state.OwnerId==session.IdentityId,"personal_owner_required",403);ahq.AdministrativeMfa(tx,session.IdentityId,code);
+     ValidateAuthorityProtocolMarker(action.Data);var scope=Crypto.Text(action.Data,"scopeId");var state=tx.Need<Scope>("scope",scope);if(state.Kind=="organization")Admin(tx,session.IdentityId,scope,true);else Require.That(state.Kind=="personal"&&state.OwnerId==session.IdentityId,"personal_owner_required",403);auth.AdministrativeMfa(tx,session.IdentityId,code);
      JsonElement supplied;Require.That(action.Data.TryGetProperty("legacyGrants",out supplied)&&supplied.ValueKind==JsonValueKind.Array,"authorization_upgrade_changed",409);var expected=JsonSerializer.Deserialize<AuthorityGrantPin[]>(supplied,Crypto.SignedJson)??Array.Empty<AuthorityGrantPin>();
      var pins=MigrationGrantPins(tx,scope);var priorPins=new Dictionary<string,AuthorityGrantPin>();
      // Earlier upgrades are replayed in revision order, so the latest pin for an id wins.
@@ -95,11 +95,11 @@ public sealed partial class VaultService
      return new{accepted=true};
     });
     public object CheckpointAuthority(Session s,SignedRequest req,string code)=>Mutate(s,req,"organization.authority-checkpoint",(tx,a)=>{var scope=Crypto.Text(a.Data,"scopeId");Auth.Access(tx,s,scope);var state=tx.Need<Scope>("scope",scope);Require.That(state.Kind=="organization","organization_checkpoint_required",403);
-     // The founder counts as gone after an accepted transfer, or after an exit proof plus a
-     // "removed" role.
-     var statements=LegacyAuthority(tx,scope);var roles=MigrationRoles(tx,scope);var owners=LegacyOwners(statements,state.OwnerId);var succession=LegacyFounderSuccession(statements,owners,state.OwnerId);var finalRemoval=succession.HasAcceptedTransfer||(succession.HasOwnerExitProof&&roles.Any(r=>r.IdentityId==state.OwnerId&&r.Role=="removed"));
+     // The founder counts as gone after the owners removed them, or after their suspension plus
+     // a "removed" role.
+     var statements=LegacyAuthority(tx,scope);var roles=MigrationRoles(tx,scope);var owners=LegacyOwners(statements,state.OwnerId);var succession=LegacyFounderSuccession(statements,owners,state.OwnerId);var finalRemoval=succession.Revoked||(succession.Suspended&&roles.Any(r=>r.IdentityId==state.OwnerId&&r.Role=="removed"));
      // A checkpoint can happen only once, while the authority head is still at revision 0.
-     Require.That(state.OwnerId==s.IdentityId||(finalRemoval&&owners.Contains(s.IdentityId)&&roles.Any(r=>r.IdentityId==s.IdentityId&&r.Role=="owner")&&AvailableMember(tx,scope,s.IdentityId)),"founder_checkpoint_required",403);Require.That(Head(tx,scope).Revision==0,"authority_already_initialized",409);ahq.AdministrativeMfa(tx,s.IdentityId,code);
+     Require.That(state.OwnerId==s.IdentityId||(finalRemoval&&owners.Contains(s.IdentityId)&&roles.Any(r=>r.IdentityId==s.IdentityId&&r.Role=="owner")&&AvailableMember(tx,scope,s.IdentityId)),"founder_checkpoint_required",403);Require.That(Head(tx,scope).Revision==0,"authority_already_initialized",409);auth.AdministrativeMfa(tx,s.IdentityId,code);
      Require.That(Crypto.Number(a.Data,"authorityRevision")==0&&a.Data.TryGetProperty("authorityPrevious",out var previous)&&previous.ValueKind==JsonValueKind.Null,"authority_revision_conflict",409);
      Require.That(Crypto.Text(a.Data,"legacyStatementsHash")==LegacyHash(statements),"authority_checkpoint_changed",409);
      var suppliedRoles=JsonSerializer.Deserialize<AuthorityRole[]>(a.Data.GetProperty("roles"),Crypto.SignedJson)??Array.Empty<AuthorityRole>();Require.That(suppliedRoles.SequenceEqual(roles),"authority_checkpoint_changed",409);
@@ -114,7 +114,7 @@ public sealed partial class VaultService
      foreach(var member in tx.List<Member>("member",scope).Where(m=>m.Verification!=null))tx.Put("member",member.Id,scope,member with{Verification=null,ProfileRevision=member.ProfileRevision+1});
      foreach(var invite in tx.List<Invite>("invite",scope).Where(i=>!i.Consumed))tx.Put("invite",invite.Id,scope,invite with{Consumed=true});
      AppendAuthority(tx,a,scope);return Head(tx,scope);});
-    internal static (long Bytes, long Entries) AuthorizationDocumentUsage(Store.Tx tx,string scope)
+    internal static (long Bytes, long Count) AuthorizationDocumentUsage(Store.Tx tx,string scope)
     {
      var entries=tx.AuthorizationEntrySizes(scope,Head(tx,scope).Revision==0);var roles=MigrationRoles(tx,scope);
      // Legacy statements are estimated only before the first authority revision and before the
@@ -125,7 +125,7 @@ public sealed partial class VaultService
       var policy=tx.Get<SharingPolicy>("sharing-policy",scope);if(policy?.Proof is{} sharedProof&&policy.Certificate is{} sharedCertificate)entries.Add(JsonSerializer.SerializeToUtf8Bytes(new AuthorityStatement(Crypto.Hash(sharedProof),scope,sharedProof,sharedCertificate),Store.Json).LongLength);
       foreach(var containment in LegacyContainments(tx,scope))entries.Add(JsonSerializer.SerializeToUtf8Bytes(containment,Store.Json).LongLength);
      }
-     var roots=tx.Need<Scope>("scope",scope).Kind=="organization"?tx.AuthorizationRootMetadataBytes(scope):(Bytes:0L,Entries:0L);
+     var roots=tx.Need<Scope>("scope",scope).Kind=="organization"?tx.AuthorizationRootMetadataBytes(scope):(Bytes:0L,Count:0L);
      long metadata=4096+JsonSerializer.SerializeToUtf8Bytes(roles,Store.Json).LongLength+roots.Bytes+JsonSerializer.SerializeToUtf8Bytes(MigrationPolicy(tx,scope),Store.Json).LongLength;
      var pins=MigrationGrantPins(tx,scope);
      foreach(var pin in pins){var grant=tx.Need<Grant>("grant",pin.Id);entries.Add(JsonSerializer.SerializeToUtf8Bytes(new{id=pin.Id,proofHash=pin.ProofHash,state=pin.State,grant,acceptanceCertificate=AcceptanceCertificate(tx,grant)},Store.Json).LongLength);}
@@ -145,7 +145,7 @@ public sealed partial class VaultService
     /// </summary>
     private static string GovernanceName(string value){Require.That(!string.IsNullOrWhiteSpace(value)&&value.Trim().Length<=100&&!value.Any(char.IsControl),"invalid_governance_name",400);return value.Trim();}
     private static void GovernanceAudit(Store.Tx tx,ActionProof action,string scope,string operation,string target){var actor=Crypto.Text(Crypto.Peek(action.Signed),"iss");tx.Put("org-governance-audit",action.Id,scope,new OrganizationGovernanceAudit(action.Id,scope,actor,operation,target,Crypto.Now,action.Signed,action.Device.Certificate));tx.Emit(scope,"governance",target,"*",new{operation,proof=action.Signed,certificate=action.Device.Certificate});}
-    public object Governance(Session session,string scope,int after=0,int limit=100,string?snapshot=null)=>ahp.Run(tx=>{Auth.Access(tx,session,scope);Admin(tx,session.IdentityId,scope,false);Require.That(after>=0&&limit>=1&&limit<=100,"invalid_page",400);var policy=GovernancePolicy(tx,scope);
+    public object Governance(Session session,string scope,int after=0,int limit=100,string?snapshot=null)=>store.Run(tx=>{Auth.Access(tx,session,scope);Admin(tx,session.IdentityId,scope,false);Require.That(after>=0&&limit>=1&&limit<=100,"invalid_page",400);var policy=GovernancePolicy(tx,scope);
      var rows=new List<(string Kind,string Id,long Revision,object Document)>();
      rows.AddRange(tx.List<OrganizationTeam>("org-team",scope).Select(x=>("teams",x.Id,x.Revision,(object)x)));rows.AddRange(tx.List<OrganizationPermissionTemplate>("org-template",scope).Select(x=>("templates",x.Id,x.Revision,(object)x)));rows.AddRange(tx.List<OrganizationReview>("org-review",scope).Select(x=>("reviews",x.Id,x.Revision,(object)x)));rows.AddRange(tx.List<OrganizationApproval>("org-approval",scope).Select(x=>("approvals",x.Id,x.Revision,(object)x)));
      // The snapshot hashes the policy revision and every row's kind, id and revision in ordinal

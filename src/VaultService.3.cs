@@ -23,6 +23,15 @@ public sealed partial class VaultService
         var team=new OrganizationTeam(data.Id,data.ScopeId,name,members,since,revision,data.Deleted,action.Signed,action.Device.Certificate);
         tx.Put("org-team",key,data.ScopeId,team);return team;
     }
+    private OrganizationPermissionTemplate UpdatePermissionTemplate(Store.Tx tx,ActionProof action){
+        var data=Data<TemplateUpdateData>(action);Require.Id(data.Id);string name=GovernanceName(data.Name);
+        // Rights must suit the template's kind, without repeats.
+        Require.That(data.Kind is "group" or "record" && data.Rights.Length>0 && data.Rights.Distinct().Count()==data.Rights.Length && data.Rights.All((data.Kind=="group"?GroupRights:RecordRights).Contains),"invalid_template",400);
+        string key=data.ScopeId+":"+data.Id;var old=tx.Get<OrganizationPermissionTemplate>("org-template",key);Require.That((old?.Revision??0)==data.BaseRevision,"revision_conflict",409);
+        Require.That(!tx.List<OrganizationPermissionTemplate>("org-template",data.ScopeId).Any(t=>DuplicateTemplateName(t,data,name)),"template_name_taken",409);
+        var template=new OrganizationPermissionTemplate(data.Id,data.ScopeId,name,data.Kind,data.Deleted?[]:data.Rights.Order(StringComparer.Ordinal).ToArray(),data.BaseRevision+1,data.Deleted,action.Signed,action.Device.Certificate);
+        tx.Put("org-template",key,data.ScopeId,template);return template;
+    }
     private OrganizationReview StartAccessReview(Store.Tx tx,Session session,ActionProof action){
         var data=Data<ReviewStartData>(action);Require.Id(data.Id);string title=GovernanceName(data.Title);
         // If no reviewers are given, the reviewer is the session identity.
@@ -42,9 +51,9 @@ public sealed partial class VaultService
                 string[] rights=Rights(tx,member.IdentityId,resource).Order(StringComparer.Ordinal).ToArray();if(rights.Length==0)continue;
                 // This check runs before each add, which caps the review at 5000 items.
                 Require.That(items.Count<5000,"review_capacity_narrow_filters",413);
-                // Sources are unexpired grants on the resource's active hash, either given
-                // directly or given through a non-deleted team that includes the member.
-                string[] sources=grants.Where(g=>g.ActiveTargetHash==resource.ActiveHash && g.ExpiresAt>Crypto.Now
+                // Sources are unexpired grants on the resource or an ancestor it inherits from, either
+                // given directly or given through a non-deleted team that includes the member.
+                string[] sources=grants.Where(g=>InheritsFrom(tx,resource,g.ResourceId) && (g.ExpiresAt is null || g.ExpiresAt>Crypto.Now)
                     && (g.RecipientId==member.IdentityId || g.TeamId!=null&&tx.Get<OrganizationTeam>("org-team",data.ScopeId+":"+g.TeamId)is{Deleted:false}t && t.MemberIds.Contains(member.IdentityId))).Select(g=>g.Id).Order(StringComparer.Ordinal).ToArray();
                 items.Add(new(member.IdentityId,resource.Id,rights,sources,null,null,null,null));
             }
@@ -122,9 +131,9 @@ public sealed partial class VaultService
     /// 1.5 is rejected with 400.
     /// </summary>
     internal static string CanonicalApprovalJson(JsonElement value) => value.ValueKind switch {
-        JsonValueKind.Object=>"{"+string.Join(",",value.EnumerateObject().Where(p=>p.Value.ValueKind!=JsonValueKind.Null).OrderBy(p=>p.Name,StringComparer.Ordinal).Select(p=>ApprovalJsonString(p.Name)+":"+CanonicalApprovalJson(p.Value)))+"}",
+        JsonValueKind.Object=>"{"+string.Join(",",value.EnumerateObject().Where(p=>p.Value.ValueKind!=JsonValueKind.Null).OrderBy(p=>p.Name,StringComparer.Ordinal).Select(p=>Json(p.Name)+":"+CanonicalApprovalJson(p.Value)))+"}",
         JsonValueKind.Array=>"["+string.Join(",",value.EnumerateArray().Select(CanonicalApprovalJson))+"]",
-        JsonValueKind.String=>ApprovalJsonString(value.GetString()!),
+        JsonValueKind.String=>Json(value.GetString()!),
         JsonValueKind.Number=>value.TryGetInt64(out long l) ? l.ToString(System.Globalization.CultureInfo.InvariantCulture) : throw new ApiError(400,"invalid_approval_target"),
         JsonValueKind.True=>"true",JsonValueKind.False=>"false",JsonValueKind.Null=>"null",_=>throw new ApiError(400,"invalid_approval_target")
     };

@@ -1,4 +1,3 @@
-using PasswordVault.Server.Contracts;
 using System.Collections.Concurrent;
 using System.Data;
 using System.Data.Common;
@@ -73,7 +72,7 @@ public sealed partial class VaultService
         {
             string scope = Crypto.Text(action.Data, "scopeId"); Auth.Access(tx, session, scope);
             Admin(tx, session.IdentityId, scope, operation is "organization.security-policy" or "organization.approval.propose" or "organization.approval.decide");
-            ahq.AdministrativeMfa(tx, session.IdentityId, code);
+            auth.AdministrativeMfa(tx, session.IdentityId, code);
             object result = operation switch { "organization.team.update" => UpdateTeam(tx, action), "organization.template.update" => UpdatePermissionTemplate(tx, action), "organization.security-policy" => UpdateSecurityPolicy(tx, action), "organization.review.start" => StartAccessReview(tx, session, action), "organization.review.attest" => AttestAccessReview(tx, session, action), "organization.review.close" => CloseAccessReview(tx, action), "organization.approval.propose" => ProposeApproval(tx, session, action), "organization.approval.decide" => DecideApproval(tx, session, action), _ => throw new ApiError(400, "unsupported_governance_operation") };
             // Clearing cached permissions and the swept marker forces team changes to be re-swept
             // within this transaction.
@@ -251,6 +250,6 @@ public sealed partial class VaultService
     /// and team revision 7 is active. A MemberSince of 8 would make it inactive.
     /// </summary>
     static bool GovernanceGrantActive(Store.Tx tx, Grant grant) => tx.Get<GovernanceGrantDisable>("org-grant-disabled", grant.Id) is null && (grant.ExpiresAt is null || grant.ExpiresAt > Crypto.Now) && (grant.TeamId == null ? grant.TeamRevision is null : (tx.Get<OrganizationTeam>("org-team", grant.ScopeId + ":" + grant.TeamId) is { Deleted: false } t && t.MemberSince.TryGetValue(grant.RecipientId, out long since) && grant.TeamRevision is { } revision && revision >= since && revision <= t.Revision));
-    internal void MaintainOrganizationAccess(string scope) => ahp.Run(tx => { SweepGovernance(tx, scope); return 0; });
+    internal void MaintainOrganizationAccess(string scope) => store.Run(tx => { SweepGovernance(tx, scope); return 0; });
 }
 #endregion

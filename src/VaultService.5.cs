@@ -1,6 +1,5 @@
 using System.Text.Json;
 namespace PasswordVault.Server;
-using static Support;
 public sealed partial class VaultService
 {
     void SweepGovernance(Store.Tx tx,string scope)
@@ -193,7 +192,7 @@ public sealed partial class VaultService
                 custodian=Custodian(tx,resource),
                 recoveryGrantIds=RecoveryGrants(tx,resource).Select(g=>g.Id).ToArray()};
         }).ToArray()};
-    public object Incidents(Session session,string scope,int after=0,int limit=20,string? snapshot=null)=>ahp.Run(tx=>
+    public object Incidents(Session session,string scope,int after=0,int limit=20,string? snapshot=null)=>store.Run(tx=>
     {
         SecurityAdmin(tx,session,scope);Require.That(after>=0&&limit>0&&limit<=20,"invalid_cursor",400);
         // Newest first, with an ordinal id tie-break so offsets give stable pages.
@@ -228,7 +227,7 @@ public sealed partial class VaultService
         item.ResourceSetHash,item.ObservedRequests,item.LastObservedAction,item.LastObservedTargetHash,
         item.DetailCapacityReached,item.LastObservedAt,recentObservations=window?item.RecentObservations:null,
         proof=item.Proof is null?null:Crypto.Hash(item.Proof),certificate=item.Certificate is null?null:Crypto.Hash(item.Certificate)};
-    public object AuditReport(Session session,string scope,int after=0,int limit=200,string? snapshot=null)=>ahp.Run(tx=>
+    public object AuditReport(Session session,string scope,int after=0,int limit=200,string? snapshot=null)=>store.Run(tx=>
     {
         SecurityAdmin(tx,session,scope);Require.That(after>=0&&limit>0&&limit<=200,"invalid_cursor",400);
         var items=AdministrationAudit(tx,scope);

@@ -17,7 +17,7 @@ namespace PasswordVault.Server;
 
 public sealed partial class VaultService
 {
-    public object Administration(Session session,string scope)=>ahp.Run(tx=>{
+    public object Administration(Session session,string scope)=>store.Run(tx=>{
         SecurityAdmin(tx,session,scope);
         OrganizationNames.Ensure(tx,scope);
         List<Member> members=tx.List<Member>("member",scope);
@@ -80,7 +80,7 @@ public sealed partial class VaultService
             overview,member=memberViews,resource=resourceViews,grant=grantViews,device=deviceViews,session=sessionViews,incident=incidentViews,incidentTruncated=incidents.Count>10,activity=activityViews,activityTruncated=audit.Length>200,health=ownedHealth
         };
     });
-    public object AccessReport(Session session,string scope,string? identityId,string? resourceId,int after=0,int limit=200,string? snapshot=null)=>ahp.Run(tx=>{
+    public object AccessReport(Session session,string scope,string? identityId,string? resourceId,int after=0,int limit=200,string? snapshot=null)=>store.Run(tx=>{
         SecurityAdmin(tx,session,scope);
         Require.That(after>=0&&limit>0&&limit<=200,"invalid_cursor",400);
         Member[] members=[.. tx.List<Member>("member",scope).Where(m=>identityId==null||m.IdentityId==identityId).OrderBy(m=>m.IdentityId,StringComparer.Ordinal)];

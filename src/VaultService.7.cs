@@ -106,12 +106,12 @@ public sealed partial class VaultService {
         SecurityAudit(tx, scope!, action.Device.IdentityId, "incident.contained", identity, action);
         return incident;
     }
-    public object MemberSecurity(Session session, SignedRequest request, string? code) => Mutate(session, request, "organization.member-security", (tx, action) => {
+    public object MemberSecurity(Session session, SignedRequest request, string? code) => Mutate<object>(session, request, "organization.member-security", (tx, action) => {
         var data = Data<MemberSecurityData>(action); SecurityAdmin(tx, session, data.ScopeId);
         var target = tx.Need<Member>("member", data.ScopeId + ":" + data.IdentityId);
         // Acting on an owner or admin needs the stricter admin check.
         if (target.Role is "owner" or "admin") Admin(tx, session.IdentityId, data.ScopeId, true);
-        ahq.AdministrativeMfa(tx, session.IdentityId, code);
+        auth.AdministrativeMfa(tx, session.IdentityId, code);
         // An inactive member can be restored but not suspended.
         Require.That(target.Active || !data.Suspended, "member_inactive", 409);
         if (!data.Suspended) {
@@ -146,7 +146,7 @@ public sealed partial class VaultService {
         return new { member, incident = IncidentView(tx, incident) };
     });
     public object DeviceSecurity(Session session, SignedRequest request, string? code) => Mutate(session, request, "organization.device-security", (tx, action) => {
-        var data = Data<DeviceSecurityData>(action); SecurityAdmin(tx, session, data.ScopeId); ahq.AdministrativeMfa(tx, session.IdentityId, code);
+        var data = Data<DeviceSecurityData>(action); SecurityAdmin(tx, session, data.ScopeId); auth.AdministrativeMfa(tx, session.IdentityId, code);
         var target = tx.Need<Member>("member", data.ScopeId + ":" + data.IdentityId);
         if (target.Role is "owner" or "admin") Admin(tx, session.IdentityId, data.ScopeId, true);
         Require.That(data.Action is "end-sessions" or "block-device", "invalid_device_action", 400);
@@ -160,41 +160,7 @@ public sealed partial class VaultService {
         SecurityAudit(tx, data.ScopeId, session.IdentityId, data.Action, data.DeviceId ?? data.SessionId ?? data.IdentityId, action);
         return new { ok = true };
     });
-    public object IncidentUpdate(Session session, SignedRequest request, string? code) => Mutate(session, request, "organization.incident-update", (tx, action) => {
-        var data = Data<IncidentUpdateData>(action); var previous = tx.Need<SecurityIncident>("org-incident", data.IncidentId);
-        SecurityAdmin(tx, session, previous.ScopeId);
-        // Optimistic concurrency: BaseRevision must match the stored revision and Revision must be
-        // exactly one more. Identity fields are immutable, every stored item must still be
-        // present, and status may only stay open or move to closed.
-        Require.That(data.IncidentId == data.Id && previous.Revision == data.BaseRevision && data.Revision == previous.Revision + 1 && data.ScopeId == previous.ScopeId && data.IdentityId == previous.IdentityId && data.Kind == previous.Kind && data.Reason == previous.Reason && data.ContainedAt == previous.ContainedAt && data.Items.Length >= previous.Items.Length && previous.Items.All(i => data.Items.Contains(i)) && (data.Status == "open" && previous.Status == "open" || data.Status == "closed" && previous.Status is "open" or "closed"), "invalid_incident_update", 400);
-        if (data.Status == "closed") {
-            ahq.AdministrativeMfa(tx, session.IdentityId, code);
-            // Server incidents must be adopted by the organization before they can be closed.
-            Require.That(previous.Source == "organization", "organization_adoption_required", 409);
-        } else {
-            // While open, items must stay aligned in order with unchanged epochs, be submitted as
-            // pending, and not follow a resolved item.
-            Require.That(data.Items.Length == previous.Items.Length && data.Items.Zip(previous.Items).All(p => p.First.ResourceId == p.Second.ResourceId && p.First.ExposedEpoch == p.Second.ExposedEpoch && p.First.ContinuityEpoch == p.Second.ContinuityEpoch && p.First.Status == "pending" && p.Second.Status != "resolved"), "invalid_incident_progress", 400);
-        }
-        foreach (var progress in data.Items.Where(i => i.CheckpointHash != null)) {
-            var transport = tx.Need<Resource>("resource", progress.ResourceId);
-            // A checkpoint must hash the resource's current proof and be listed under checkpoints
-            // in the signed data.
-            Require.That(transport.ScopeId == previous.ScopeId && Crypto.Hash(transport.Proof) == progress.CheckpointHash && action.Data.TryGetProperty(Crypto.SnakeName(nameof(IncidentUpdateData.Checkpoints)), out var checkpoints) && checkpoints.TryGetProperty(Crypto.SnakeName(progress.ResourceId), out _), "invalid_incident_checkpoint", 400);
-        }
-        // Source, proof and certificate always come from the stored record, never from the
-        // request.
-        var incident = data with { Source = previous.Source, Proof = previous.Proof, Certificate = previous.Certificate };
-        tx.Put("org-incident", incident.Id, incident.ScopeId, incident);
-        // The rotation flag is only cleared for checkpointed resources, after the incident is
-        // written.
-        foreach (var progress in data.Items.Where(i => i.CheckpointHash != null)) {
-            var transport = tx.Need<Resource>("resource", progress.ResourceId);
-            tx.Put("resource", transport.Id, transport.ScopeId, transport with { RotationRequired = false });
-        }
-        SecurityAudit(tx, previous.ScopeId, session.IdentityId, "incident." + data.Status, data.IdentityId, action);
-        return new { incident = IncidentView(tx, incident) };
-    });
+    public object IncidentUpdate(Session session, SignedRequest request, string? code) => Mutate(session, request, "organization.incident-update", (tx, action) => new { incident = IncidentUpdate(tx, session, code ?? "", action) });
     /// <summary>
     /// Pending with no acceptance or rotation trace and no recovery custody record.
     /// </summary>
@@ -313,7 +279,7 @@ public sealed partial class VaultService {
             }), "durable_custody_recipient_required", 409);
     }
     public object ReassignCustody(Session session, SignedRequest request, string? code) => Mutate(session, request, "organization.custody-reassign", (tx, action) => {
-        var data = Data<RecoveryOwnershipData>(action); SecurityAdmin(tx, session, data.ScopeId); Admin(tx, session.IdentityId, data.ScopeId, true); ahq.AdministrativeMfa(tx, session.IdentityId, code);
+        var data = Data<RecoveryOwnershipData>(action); SecurityAdmin(tx, session, data.ScopeId); Admin(tx, session.IdentityId, data.ScopeId, true); auth.AdministrativeMfa(tx, session.IdentityId, code);
         ValidateCustodyReassignment(tx, action.Data);
         var resources = tx.List<Resource>("resource", data.ScopeId).Where(r => !r.Deleted && InheritsFrom(tx, r, data.ResourceId)).ToArray();
         // Every inheriting resource changes custodian and must be rotated.

@@ -11,18 +11,16 @@ public sealed partial class VaultService
         // Only live groups qualify: top-level, or nested and restricted. The custodian must still
         // be an available member and must not already be an owner.
         if (resource.Deleted || resource.Kind != "group" || resource.ParentId != null && !resource.Restricted || !AvailableMember(tx, resource.ScopeId, identity) || Rights(tx, identity, resource).Contains("owner")) return false;
-        // A custody record counts only for the current epoch and custodian. Its grant must come
-        // from the device named in its proof, and both device records must still hold the
-        // certificate seen at offer and acceptance, so re-enrolling either device voids the
-        // record.
-        var valid = tx.List<RecoveryCustody>("org-recovery-custody", resource.ScopeId).Where(c => c.ResourceId == resource.Id && c.Epoch == resource.Epoch && c.IdentityId == identity && c.Grant.DeviceId == Crypto.Text(Crypto.Peek(c.Grant.Proof), "iss") && c.Grant.Certificate == c.AcceptanceDeviceCertificate && tx.Need<Device>("device", Crypto.Text(Crypto.Peek(c.Grant.Proof), "iss") + ":" + Crypto.Text(Crypto.Peek(c.Grant.Proof), "sub")).Certificate == c.Grant.Certificate && c.Grant.Certificate == tx.Need<Device>("device", c.Grant.DeviceId).Certificate);
+        // A custody record counts only for the current epoch and custodian. The offering device
+        // must still hold the certificate seen at offer, and one of the custodian's devices the
+        // certificate seen at acceptance, so re-enrolling either device voids the record.
+        var valid = tx.List<RecoveryCustody>("org-recovery-custody", resource.ScopeId).Where(c => c.ResourceId == resource.Id && c.Epoch == resource.Epoch && c.RecipientId == identity && tx.Get<Device>("device", Crypto.Text(Crypto.Peek(c.Grant.Proof), "iss") + ":" + Crypto.Text(Crypto.Peek(c.Grant.Proof), "sub"))?.Certificate == c.Certificate && tx.List<Device>("device", identity).Any(d => d.Certificate == c.AcceptanceCertificate)).ToList();
         var authentic = AuthenticatedCustodyTransfers(tx, resource.ScopeId);
-        // Any broken custody transfer on a resource at this same epoch blocks recovery outright.
-        if (authentic.Broken.Any(id => tx.Need<Resource>("resource", id).Epoch == resource.Epoch)) return false;
-        var transfers = tx.List<AuthorityStatement>("org-custody-transfer", resource.ScopeId).Where(t => t.Operation == "organization.custody-transfer" && t.AuthorityRevision == resource.AuthorityRevision && Crypto.Text(t.Signed, "resourceId") == resource.Id && Crypto.Text(t.Signed, "revision") == resource.Epoch.ToString() && (t.Payload.GetProperty("facts").GetProperty(resource.Id).GetArrayLength() == 0 || Crypto.Text(t.Payload.GetProperty("facts").GetProperty(resource.Id)[0].GetProperty("subject"), "resourceId") == resource.Id)).ToList();
-        // The custody record and the transfer must agree on grant, identity, identity epoch, time,
-        // nonce and device. The transfer's hash must also equal the authorityPrevious it signed.
-        return valid.Any(c => transfers.Any(t => Crypto.Text(t.Payload.GetProperty("facts").GetProperty(resource.Id)[0], "grantId") == c.GrantId && t.Identity == c.IdentityId && t.Epoch == c.IdentityEpoch && t.At == c.At && t.Nonce == c.Nonce && t.DeviceId == c.Grant.DeviceId && t.Hash == Crypto.Text(t.Signed, "authorityPrevious")));
+        // Any voided custody transfer on a resource at this same epoch blocks recovery outright.
+        if (authentic.Voided.Any(id => tx.Need<Resource>("resource", id).Epoch == resource.Epoch)) return false;
+        // The custody record's grant must be the one that an authenticated transfer signed by the
+        // custodian names for this resource.
+        return valid.Any(c => tx.List<AuthorityStatement>("org-custody-transfer", resource.ScopeId).Any(t => authentic.Transfers.Contains(t.Id) && Crypto.Text(Crypto.Peek(t.Proof!), "iss") == identity && Crypto.Data<RotationData>(Crypto.Peek(t.Proof!)).CustodyTransfers?.GetValueOrDefault(resource.Id) == c.GrantId));
     }
 
     internal void ValidateRecoveryOwnershipTarget(Store.Tx tx, System.Text.Json.JsonElement target)
@@ -44,7 +42,7 @@ public sealed partial class VaultService
         // Security admin, admin and MFA checks all run before the target is validated.
         SecurityAdmin(tx, session, data.ScopeId);
         Admin(tx, session.IdentityId, data.ScopeId, true);
-        ahq.AdministrativeMfa(tx, session.IdentityId, code);
+        auth.AdministrativeMfa(tx, session.IdentityId, code);
         ValidateRecoveryOwnershipTarget(tx, action.Data);
         // The grant id comes from the signed action's jti, so replaying the same action hits
         // id_exists.
@@ -169,7 +167,7 @@ public sealed partial class VaultService
         var targetId = Crypto.Text(action.Data, "resourceId");
         var reason = Crypto.Text(action.Data, "reason");
         SecurityAdmin(tx, session, scope);
-        ahq.AdministrativeMfa(tx, session.IdentityId, code);
+        auth.AdministrativeMfa(tx, session.IdentityId, code);
         int reasonLength = reason.Length;
         // The length is checked before trimming and must be 1 to 1000.
         Require.That(reasonLength is > 0 and <= 1000, "invalid_incident_reason", 400);
@@ -216,7 +214,7 @@ public sealed partial class VaultService
     {
         var data = Data<VerifyMemberData>(a);
         Admin(tx, s.IdentityId, data.ScopeId, true);
-        ahq.AdministrativeMfa(tx, s.IdentityId, code);
+        auth.AdministrativeMfa(tx, s.IdentityId, code);
         OrganizationNames.Ensure(tx, data.ScopeId);
         var old = tx.Need<Member>("member", data.ScopeId + ":" + data.IdentityId);
         Require.That(old.Active, "member_inactive", 409);
@@ -225,7 +223,7 @@ public sealed partial class VaultService
         Require.That(data.VerifiedAt >= Crypto.Now - 300 && data.VerifiedAt <= Crypto.Now + 60, "invalid_verification_time", 400);
         // Removing verification cannot also rename the member.
         Require.That(data.Verified || (data.DisplayName == old.DisplayName && data.Username == old.Username), "unverify_cannot_rename", 400);
-        var renamed = OrganizationNames.Rename(tx, old, new(data.ScopeId, data.IdentityId, data.DisplayName, data.Username, data.BaseRevision), enforceReservation: true);
+        var renamed = OrganizationNames.Rename(tx, old, new(data.ScopeId, data.IdentityId, data.DisplayName, data.Username, data.BaseRevision), owner: true);
         renamed = renamed with { Verification = data.Verified ? new MemberVerification(s.IdentityId, data.VerifiedAt, a.Signed, a.Device.Certificate) : null };
         tx.Put("member", renamed.Id, renamed.ScopeId, renamed);
         ServerPolicy.Audit(tx, s.IdentityId, data.Verified ? "membership.verified" : "membership.unverified", renamed.Id);
@@ -233,12 +231,12 @@ public sealed partial class VaultService
         return renamed;
     });
 
-    public object GetSharingPolicy(Session s, string scope) => ahp.Run(tx => { Auth.Access(tx, s, scope); NeedScope(tx, s.IdentityId, scope); return tx.Get<SharingPolicy>("sharing-policy", scope) ?? new SharingPolicy(scope, false, 0); });
+    public object GetSharingPolicy(Session s, string scope) => store.Run(tx => { Auth.Access(tx, s, scope); NeedScope(tx, s.IdentityId, scope); return tx.Get<SharingPolicy>("sharing-policy", scope) ?? new SharingPolicy(scope, false, 0); });
     public object SetSharingPolicy(Session s, SignedRequest req, string code) => Mutate(s, req, "organization.sharing-policy", (tx, a) =>
     {
         var data = Data<SharingPolicyData>(a);
         Admin(tx, s.IdentityId, data.ScopeId, true);
-        ahq.AdministrativeMfa(tx, s.IdentityId, code);
+        auth.AdministrativeMfa(tx, s.IdentityId, code);
         // A missing policy reads as revision 0 and not verified-only. The first change must send
         // base revision 0 and is stored as revision 1.
         var old = tx.Get<SharingPolicy>("sharing-policy", data.ScopeId) ?? new SharingPolicy(data.ScopeId, false, 0);

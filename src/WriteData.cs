@@ -44,7 +44,7 @@ public record GrantData(
     string RecipientId,
     string[] Rights,
     string Offer,
-    string ParentGrantId,
+    string? ParentGrantId,
     int Epoch = 1,
     string? HistoryPolicy = null,
     long? ExpiresAt = null,
