@@ -109,6 +109,37 @@ public sealed class Client
     }
     public async Task Login() => Use(await Ok(Http.PostAsJsonAsync("/auth/login", new { identityId = Id, deviceId = DeviceId, assertion = await Assert("login"), code = Code() })));
     public async Task Enroll() { Certificate = MakeCertificate(); Use(await Ok(Http.PostAsJsonAsync("/auth/enroll", new { identityId = Id, deviceId = DeviceId, assertion = await Assert("enroll", Certificate), code = Code(), certificate = Certificate }))); }
+    /// <summary>Random ciphertext of the given size, as a client would send an encrypted item.</summary>
+    public static string Cipher(int bytes = 64) => Crypto.B64(System.Security.Cryptography.RandomNumberGenerator.GetBytes(bytes));
+    /// <summary>Creates an organization from this personal session.</summary>
+    public async Task<string> CreateOrganization(string? id = null)
+    {
+        id ??= "org" + Guid.NewGuid().ToString("N")[..10];
+        await Ok(Act("/v1/organizations", "organization.create", new { id, ciphertext = Cipher() }));
+        return id;
+    }
+    /// <summary>Unlocks the organization from a new device bound to it, with TOTP, and returns
+    /// that device's organization session.</summary>
+    public async Task<Client> Unlock(string organizationId)
+    {
+        var device = OtherDevice();
+        device.Certificate = device.MakeCertificate(organizationId);
+        device.Use(await Ok(device.Post("/auth/organization/unlock", new { organizationId, certificate = device.Certificate, assertion = await device.Assert("organization", device.Certificate, organizationId), code = Code() })));
+        return device;
+    }
+    /// <summary>The signed data with the scope's current authority revision and head added, as
+    /// writes that the authority journal covers carry them.</summary>
+    public async Task<JsonObject> WithAuthority(string scope, object data)
+    {
+        var page = await Get($"/v1/scopes/{scope}/authorization");
+        var node = JsonSerializer.SerializeToNode(data, new JsonSerializerOptions(JsonSerializerDefaults.Web))!.AsObject();
+        node["authorityRevision"] = page["authorityRevision"]!.GetValue<long>();
+        node["authorityPrevious"] = page["authorityHead"]?.GetValue<string>();
+        return node;
+    }
+    /// <summary>Writes an item in an organization scope (access protocol 2, authority base added).</summary>
+    public Task<HttpResponseMessage> Write(string scope, string id, string kind = "group", string? parentId = null, long baseRevision = 0, int epoch = 1, bool deleted = false)
+        => WithAuthority(scope, new { id, scopeId = scope, kind, parentId, restricted = false, ciphertext = Cipher(), baseRevision, epoch, deleted, accessProtocol = 2 }).ContinueWith(data => Act("/v1/resources", "resource.write", data.Result)).Unwrap();
     public void Use(JsonNode tokens) { Access = tokens["accessToken"]!.GetValue<string>(); Refresh = tokens["refreshToken"]?.GetValue<string>() ?? ""; Http.DefaultRequestHeaders.Authorization = new("Bearer", Access); }
 
     public Task<HttpResponseMessage> Post(string path, object body) => Http.PostAsJsonAsync(path, body);
