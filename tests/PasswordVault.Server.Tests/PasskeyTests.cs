@@ -121,4 +121,84 @@ public class PasskeyTests
         Assert.False((await Client.Ok(device.Post("/auth/organization/biometric/disable", new { code = device.Code() })))["enabled"]!.GetValue<bool>());
         await Client.Refused(device.Post("/auth/organization/biometric/unlock/options", new { organizationId = org, certificate = device.Certificate, assertion = await device.Assert("organization_hello", device.Certificate, org) }), 403, "biometric_not_enrolled");
     }
+
+    [Fact]
+    public async Task A_ticket_allows_one_attempt_and_expires()
+    {
+        using var vault = new Vault();
+        var (device, org) = await OrganizationDevice(vault);
+        var (key, _) = await EnrollPasskey(device);
+        var ticket = await Start(device, org, "hello");
+        key.Counter = 2;
+        await Client.Refused(Finish(device, "hello", "unlock", ticket, key.Get(ticket["credential"]!, origin: "http://evil.localhost")), 401, "invalid_hello_proof");
+        key.Counter = 3;
+        await Client.Refused(Finish(device, "hello", "unlock", ticket, key.Get(ticket["credential"]!)), 401, "hello_challenge_expired");
+
+        ticket = await Start(device, org, "hello");
+        var hash = Crypto.Hash(ticket["ticket"]!.GetValue<string>());
+        vault.Store.Run(tx => { var c = tx.Get<HelloCeremony>("hello_ceremony", hash)!; tx.Put("hello_ceremony", hash, c.IdentityId, c with { Expires = Crypto.Now }); return 0; });
+        await Client.Refused(Finish(device, "hello", "unlock", ticket, key.Get(ticket["credential"]!)), 401, "hello_challenge_expired");
+    }
+
+    [Theory]
+    [InlineData("enroll", "http://evil.localhost", null)]
+    [InlineData("enroll", null, "AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA")]
+    [InlineData("unlock", "https://localhost", null)]
+    [InlineData("unlock", null, "AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA")]
+    public async Task Fido2_refuses_a_wrong_origin_or_challenge(string step, string? origin, string? challenge)
+    {
+        using var vault = new Vault();
+        var (device, org) = await OrganizationDevice(vault);
+        var key = new Authenticator();
+        var ticket = await Client.Ok(device.Post("/auth/organization/hello/enroll/options", new { code = device.Code() }));
+        if (step == "unlock")
+        {
+            await Client.Ok(Finish(device, "hello", "enroll", ticket, key.Create(ticket["credential"]!)));
+            ticket = await Start(device, org, "hello");
+        }
+        var credential = step == "enroll" ? key.Create(ticket["credential"]!, origin, challenge) : key.Get(ticket["credential"]!, origin, challenge);
+        await Client.Refused(Finish(device, "hello", step, ticket, credential), 401, "invalid_hello_proof");
+    }
+
+    [Fact]
+    public async Task An_unlock_whose_counter_does_not_increase_is_refused()
+    {
+        using var vault = new Vault();
+        var (device, org) = await OrganizationDevice(vault);
+        var (key, _) = await EnrollPasskey(device);
+        key.Counter = 5;
+        var ticket = await Start(device, org, "hello");
+        await Client.Ok(Finish(device, "hello", "unlock", ticket, key.Get(ticket["credential"]!)));
+        foreach (var counter in new uint[] { 5, 4 })
+        {
+            key.Counter = counter;
+            ticket = await Start(device, org, "hello");
+            await Client.Refused(Finish(device, "hello", "unlock", ticket, key.Get(ticket["credential"]!)), 401, "invalid_hello_proof");
+        }
+        key.Counter = 6;
+        ticket = await Start(device, org, "hello");
+        await Client.Ok(Finish(device, "hello", "unlock", ticket, key.Get(ticket["credential"]!)));
+    }
+
+    [Fact]
+    public async Task A_biometric_unlock_needs_the_enrolled_key_and_the_server_credential_id()
+    {
+        using var vault = new Vault();
+        var (device, org) = await OrganizationDevice(vault);
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var ticket = await Client.Ok(device.Post("/auth/organization/biometric/enroll/options", new { code = device.Code() }));
+        await Client.Ok(Finish(device, "biometric", "enroll", ticket, MobileProof(key, ticket)));
+
+        ticket = await Start(device, org, "biometric");
+        await Client.Refused(Finish(device, "biometric", "unlock", ticket, MobileProof(other, ticket)), 401, "invalid_biometric_proof");
+        ticket = await Start(device, org, "biometric");
+        var proof = MobileProof(key, ticket); proof["id"] = Crypto.Random();
+        await Client.Refused(Finish(device, "biometric", "unlock", ticket, proof), 401, "wrong_biometric_credential");
+        // A biometric ticket does not finish a passkey unlock.
+        ticket = await Start(device, org, "biometric");
+        await Client.Refused(Finish(device, "hello", "unlock", ticket, new Authenticator().Get(new JsonObject { ["challenge"] = Crypto.Random() })), 401, "hello_challenge_expired");
+        ticket = await Start(device, org, "biometric");
+        await Client.Ok(Finish(device, "biometric", "unlock", ticket, MobileProof(key, ticket)));
+    }
 }
