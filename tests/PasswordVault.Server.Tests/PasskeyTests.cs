@@ -201,4 +201,24 @@ public class PasskeyTests
         ticket = await Start(device, org, "biometric");
         await Client.Ok(Finish(device, "biometric", "unlock", ticket, MobileProof(key, ticket)));
     }
+
+    [Fact]
+    public async Task A_suspended_account_cannot_unlock_by_passkey()
+    {
+        using var vault = new Vault();
+        var owner = await vault.Owner();
+        var member = await vault.Member();
+        var org = await member.CreateOrganization();
+        var device = await member.Unlock(org);
+        var (key, _) = await EnrollPasskey(device);
+        var ticket = await Start(device, org, "hello");
+        // The server owner suspends the member's account through the administrator routes.
+        var unlock = await Client.Ok(owner.Act("/admin/unlock", "server.admin.unlock", new { }, owner.Code()));
+        owner.Http.DefaultRequestHeaders.Add("X-PV-Admin-Token", unlock["token"]!.GetValue<string>());
+        await Client.Ok(owner.Act("/admin/account", "server.account", new { identityId = member.Id, role = "user", suspended = true, canCreateOrganizations = false }));
+
+        key.Counter = 2;
+        await Client.Refused(Finish(device, "hello", "unlock", ticket, key.Get(ticket["credential"]!)), 403, "account_suspended");
+        await Client.Refused(device.Post("/auth/organization/hello/unlock/options", new { organizationId = org, certificate = device.Certificate, assertion = await device.Assert("organization_hello", device.Certificate, org) }), 403, "account_suspended");
+    }
 }
