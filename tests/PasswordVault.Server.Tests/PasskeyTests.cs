@@ -29,7 +29,7 @@ public class PasskeyTests
             => JsonSerializer.SerializeToUtf8Bytes(new { type, challenge = challenge ?? options["challenge"]!.GetValue<string>(), origin = origin ?? Vault.Origin, crossOrigin = false });
         JsonObject Credential(JsonObject response) => new() { ["id"] = Crypto.B64(Id), ["rawId"] = Crypto.B64(Id), ["type"] = "public-key", ["response"] = response, ["clientExtensionResults"] = new JsonObject() };
         /// <summary>Answers creation options with a "none" attestation (flags UP, UV, AT).</summary>
-        public JsonObject Create(JsonNode options, string? origin = null, string? challenge = null)
+        public JsonObject Create(JsonNode options, string? origin = null, string? challenge = null, byte flags = 0x45)
         {
             handle = Crypto.Decode(options["user"]!["id"]!.GetValue<string>());
             var q = Key.ExportParameters(false).Q;
@@ -39,7 +39,7 @@ public class PasskeyTests
             BinaryPrimitives.WriteUInt16BigEndian(attested.AsSpan(16), (ushort)Id.Length);
             Id.CopyTo(attested, 18);
             var att = new CborWriter(CborConformanceMode.Ctap2Canonical);
-            att.WriteStartMap(3); att.WriteTextString("fmt"); att.WriteTextString("none"); att.WriteTextString("attStmt"); att.WriteStartMap(0); att.WriteEndMap(); att.WriteTextString("authData"); att.WriteByteString(Data(0x45, [.. attested, .. cose.Encode()])); att.WriteEndMap();
+            att.WriteStartMap(3); att.WriteTextString("fmt"); att.WriteTextString("none"); att.WriteTextString("attStmt"); att.WriteStartMap(0); att.WriteEndMap(); att.WriteTextString("authData"); att.WriteByteString(Data(flags, [.. attested, .. cose.Encode()])); att.WriteEndMap();
             return Credential(new() { ["clientDataJSON"] = Crypto.B64(ClientData("webauthn.create", options, origin, challenge)), ["attestationObject"] = Crypto.B64(att.Encode()) });
         }
         /// <summary>Answers assertion options, signing authenticator data and the client data hash.</summary>
@@ -220,5 +220,15 @@ public class PasskeyTests
         key.Counter = 2;
         await Client.Refused(Finish(device, "hello", "unlock", ticket, key.Get(ticket["credential"]!)), 403, "account_suspended");
         await Client.Refused(device.Post("/auth/organization/hello/unlock/options", new { organizationId = org, certificate = device.Certificate, assertion = await device.Assert("organization_hello", device.Certificate, org) }), 403, "account_suspended");
+    }
+
+    [Fact]
+    public async Task A_backup_eligible_passkey_is_not_enrolled()
+    {
+        using var vault = new Vault();
+        var (device, _) = await OrganizationDevice(vault);
+        var ticket = await Client.Ok(device.Post("/auth/organization/hello/enroll/options", new { code = device.Code() }));
+        await Client.Refused(Finish(device, "hello", "enroll", ticket, new Authenticator().Create(ticket["credential"]!, flags: 0x4D)), 400, "synced_credential_not_allowed");
+        Assert.False((await device.Get("/auth/organization/hello/status"))["enabled"]!.GetValue<bool>());
     }
 }
