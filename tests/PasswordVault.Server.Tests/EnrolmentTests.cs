@@ -52,6 +52,8 @@ public class EnrolmentTests
         var status = await owner.Get("/setup/status");
         Assert.False(status["needsSetup"]!.GetValue<bool>()); Assert.False(status["missingOwner"]!.GetValue<bool>());
         Assert.Null(vault.Store.Run(tx => tx.Get<string>("setup_token", "hash")));
+        // The Vault:BootstrapToken claim also lists the owner as an administrator, which a later legacy migration reads.
+        Assert.Equal(bootstrap is null ? 0 : 1, vault.Store.Run(tx => tx.List<JsonElement>("administrator").Count));
     }
 
     [Fact]
