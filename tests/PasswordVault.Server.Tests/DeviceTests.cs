@@ -28,6 +28,7 @@ public class DeviceTests
 
         await Client.Ok(user.Act("/v1/logout", "session.logout", new { }));
         await Client.Refused(user.Http.GetAsync("/v1/devices"), 401, "session_expired");
+        await Client.Refused(user.Post("/auth/refresh", new { refreshToken = user.Refresh, assertion = await user.Assert("refresh") }), 401, "invalid_refresh");
     }
 
     [Fact]
@@ -35,7 +36,7 @@ public class DeviceTests
     {
         using var vault = new Vault();
         var owner = await vault.Owner(); var user = await vault.Member();
-        Assert.Equal("Ada Lovelace", (await Client.Ok(user.Act("/v1/identity/name", "identity.name", new { displayName = "Ada Lovelace" })))["displayName"]!.GetValue<string>());
+        Assert.Equal("Ada Lovelace", (await Client.Ok(user.Act("/v1/identity/name", "identity.name", new { displayName = "  Ada \t Lovelace " })))["displayName"]!.GetValue<string>());
         var sharingKey = Convert.ToBase64String(Enumerable.Range(1, 32).Select(i => (byte)i).ToArray());
         var statement = RootSigned(user, "pv-identity+jwt", new { sub = user.Id, aud = "passwordvault:identity:v1", sharingKey, version = 1 });
         await Client.Ok(user.Act("/v1/identity/profile", "identity.profile", new { statement }));
@@ -70,6 +71,23 @@ public class DeviceTests
         await Client.Refused(other.Act("/v1/backup", "backup.write", new { ciphertext = Client.Cipher(), baseRevision = 0 }), 401, "session_expired");
         await Client.Refused(other.Post("/auth/login", new { identityId = other.Id, deviceId = other.DeviceId, assertion = await other.Assert("login"), code = other.Code() }), 401, "device_revoked_or_expired");
         await Client.Refused(other.Post("/auth/refresh", new { refreshToken = other.Refresh, assertion = await other.Assert("refresh") }), 401, "invalid_refresh");
+        var renewed = other.MakeCertificate(iat: IssuedAt(other.Certificate), exp: Crypto.Now + 2 * 86400);
+        await Client.Refused(other.Post("/auth/enroll", new { identityId = other.Id, deviceId = other.DeviceId, assertion = await other.Assert("enroll", renewed), code = other.Code(), certificate = renewed }), 409, "device_id_already_used");
+    }
+
+    [Fact]
+    public async Task An_identity_profile_must_be_signed_by_the_root_key_and_advance_by_one()
+    {
+        using var vault = new Vault();
+        var user = await vault.Owner();
+        var sharingKey = Convert.ToBase64String(Enumerable.Range(1, 32).Select(i => (byte)i).ToArray());
+        object Claims(long version) => new { sub = user.Id, aud = "passwordvault:identity:v1", sharingKey, version };
+        Task<HttpResponseMessage> Publish(string statement) => user.Act("/v1/identity/profile", "identity.profile", new { statement });
+        await Client.Refused(Publish(Client.Jws(user.ContentKey, "pv-identity+jwt", Claims(1))), 401, "invalid_signature");
+        await Client.Refused(Publish(RootSigned(user, "pv-identity+jwt", Claims(2))), 409, "revision_conflict");
+        await Client.Ok(Publish(RootSigned(user, "pv-identity+jwt", Claims(1))));
+        await Client.Refused(Publish(RootSigned(user, "pv-identity+jwt", Claims(1))), 409, "revision_conflict");
+        await Client.Ok(Publish(RootSigned(user, "pv-identity+jwt", Claims(2))));
     }
 
     [Fact]
