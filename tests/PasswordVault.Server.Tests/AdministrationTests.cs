@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 
 namespace PasswordVault.Server.Tests;
 
+[Collection("Program.Main")]
 public class AdministrationTests
 {
     static object Config(string registration, long revision) => new { name = "Test", registration, organizationCreation = "any", maxUsers = 100, maxOrganizationsPerIdentity = 10, maxResourcesPerScope = 1000, revision };

@@ -6,6 +6,7 @@ using Microsoft.Data.Sqlite;
 namespace PasswordVault.Server.Tests;
 
 /// <summary>The maintenance flags, run through Program.Main on a data directory that a stopped server filled.</summary>
+[Collection("Program.Main")]
 public class MaintenanceTests
 {
     record Prepared(string Data, Client Owner, string Org, string Items);

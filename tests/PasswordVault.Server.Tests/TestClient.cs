@@ -169,3 +169,8 @@ public sealed class Client
         return code;
     }
 }
+
+/// <summary>Tests that call Program.Main themselves and read the console run alone, so no other
+/// test's host or output mixes with theirs.</summary>
+[CollectionDefinition("Program.Main", DisableParallelization = true)]
+public sealed class ProgramMainCollection;
