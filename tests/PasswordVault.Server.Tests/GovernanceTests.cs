@@ -131,6 +131,34 @@ public class GovernanceTests
     }
 
     [Fact]
+    public async Task A_review_closes_only_once_a_revoke_is_carried_out_and_rotated()
+    {
+        var (vault, org, owner) = await Organization(); using var _ = vault;
+        var a = await Join(owner, org);
+        await Client.Ok(owner.Write(org, "g1"));
+        await Client.Ok(Offer(owner, org, "gr1", "g1", a.Id));
+        await Client.Ok(a.Act("/v1/grants/accept", "grant.accept", new { id = "gr1", envelope = Client.Cipher(), epoch = 1 }));
+        var review = await Client.Ok(Govern(owner, org, "review.start", new { scopeId = org, id = "r1", title = "Quarterly", dueAt = Crypto.Now + 86400, identityId = a.Id }));
+        Assert.Equal("gr1", review["items"]!.AsArray().Single()!["grantIds"]![0]!.GetValue<string>());
+        await Client.Ok(Govern(owner, org, "review.attest", new { scopeId = org, id = "r1", identityId = a.Id, resourceId = "g1", decision = "revoke", note = "left the project", baseRevision = 1 }));
+        await Client.Refused(Govern(owner, org, "review.close", new { scopeId = org, id = "r1", baseRevision = 2 }), 409, "review_revocation_pending");
+        await Client.Ok(owner.Act("/v1/grants/revoke", "grant.revoke", await owner.WithAuthority(org, new { id = "gr1", scopeId = org })));
+        await Client.Refused(Govern(owner, org, "review.close", new { scopeId = org, id = "r1", baseRevision = 2 }), 409, "review_rotation_pending");
+    }
+
+    [Fact]
+    public async Task Turning_two_person_approval_off_needs_an_approval()
+    {
+        var (vault, org, first, second, _) = await TwoPersonOrganization(); using var __ = vault;
+        await Client.Refused(Govern(first, org, "security-policy", Policy(org, 1, false)), 409, "owner_approval_required");
+        var target = JsonSerializer.SerializeToElement(Policy(org, 1, false));
+        await Client.Ok(Govern(first, org, "approval.propose", new { scopeId = org, id = "p1", operation = "organization.security-policy", targetData = target, expiresAt = Crypto.Now + 3600 }));
+        await Client.Ok(Govern(second, org, "approval.decide", new { scopeId = org, id = "p1", approved = true, reason = "", baseRevision = 1, targetHash = VaultService.ApprovalTargetHash("organization.security-policy", target) }));
+        var policy = await Client.Ok(Govern(first, org, "security-policy", new { scopeId = org, baseRevision = 1, twoPersonApproval = false, requireTemporaryAccess = false, maxTemporaryAccessHours = 168, accessReviewDays = 90, minimumRecoveryCustodians = 0, approvalId = "p1" }));
+        Assert.False(policy["twoPersonApproval"]!.GetValue<bool>());
+    }
+
+    [Fact]
     public async Task Stale_revisions_conflict()
     {
         var (vault, org, owner) = await Organization(); using var _ = vault;
@@ -171,7 +199,9 @@ public class GovernanceTests
         await Client.Ok(Offer(owner, org, "gr1", "g1", a.Id, teamId: "t1", teamRevision: 1));
         await Client.Ok(a.Act("/v1/grants/accept", "grant.accept", new { id = "gr1", envelope = Client.Cipher(), epoch = 1 }));
         await a.Get("/v1/resources/g1");
-        await Client.Ok(Govern(owner, org, "team.update", new { scopeId = org, id = "t1", name = "Ops", memberIds = new[] { b.Id }, baseRevision = 1 }));
+        await Client.Ok(Govern(owner, org, "team.update", new { scopeId = org, id = "t1", name = "Operations", memberIds = new[] { a.Id, b.Id }, baseRevision = 1 }));
+        await a.Get("/v1/resources/g1");
+        await Client.Ok(Govern(owner, org, "team.update", new { scopeId = org, id = "t1", name = "Operations", memberIds = new[] { b.Id }, baseRevision = 2 }));
         await Client.Refused(a.Http.GetAsync("/v1/resources/g1"), 403, "resource_forbidden");
         await Client.Refused(Offer(owner, org, "gr2", "g1", b.Id, teamId: "t1", teamRevision: 1), 409, "team_membership_changed");
     }
