@@ -25,8 +25,8 @@ public sealed partial class VaultService
     }
     private OrganizationPermissionTemplate UpdatePermissionTemplate(Store.Tx tx,ActionProof action){
         var data=Data<TemplateUpdateData>(action);Require.Id(data.Id);string name=GovernanceName(data.Name);
-        // Rights must suit the template's kind, without repeats.
-        Require.That(data.Kind is "group" or "record" && data.Rights.Length>0 && data.Rights.Distinct().Count()==data.Rights.Length && data.Rights.All((data.Kind=="group"?GroupRights:RecordRights).Contains),"invalid_template",400);
+        // Rights must suit the template's kind, without repeats; a deleted template stores none.
+        Require.That(data.Kind is "group" or "record" && (data.Deleted || data.Rights.Length>0 && data.Rights.Distinct().Count()==data.Rights.Length && data.Rights.All((data.Kind=="group"?GroupRights:RecordRights).Contains)),"invalid_template",400);
         string key=data.ScopeId+":"+data.Id;var old=tx.Get<OrganizationPermissionTemplate>("org-template",key);Require.That((old?.Revision??0)==data.BaseRevision,"revision_conflict",409);
         Require.That(!tx.List<OrganizationPermissionTemplate>("org-template",data.ScopeId).Any(t=>DuplicateTemplateName(t,data,name)),"template_name_taken",409);
         var template=new OrganizationPermissionTemplate(data.Id,data.ScopeId,name,data.Kind,data.Deleted?[]:data.Rights.Order(StringComparer.Ordinal).ToArray(),data.BaseRevision+1,data.Deleted,action.Signed,action.Device.Certificate);
