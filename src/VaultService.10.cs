@@ -210,12 +210,14 @@ public sealed partial class VaultService
 		string[] rights = [.. d.Rights.Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal)];
 		Require.That(rights.All(r => r == "recovery" || (resource.Kind == "group" ? GroupRights : RecordRights).Contains(r)), "invalid_grant_rights", 400);
 		var grant = new Grant(d.Id, scope.Id, resource.Id, s.IdentityId, d.RecipientId, rights, d.Offer, a.Signed, d.ParentGrantId, Epoch: d.Epoch, ExpiresAt: d.ExpiresAt, TeamId: d.TeamId, Justification: d.Justification, TeamRevision: d.TeamRevision);
-		// The sender must hold every offered right, and the parent grant must still support them.
-		Require.That(Rights(tx, s.IdentityId, resource).IsSupersetOf(rights), "resource_forbidden", 403); Require.That(GrantRenewable(tx, grant, []), "grant_authority_changed", 409);
+		// The sender must hold every offered right but recovery, which only an organization owner
+		// confers (`EnforceGovernance`), and the parent grant must still support them.
+		Require.That(Rights(tx, s.IdentityId, resource).IsSupersetOf(rights.Where(r => r != "recovery")), "resource_forbidden", 403); Require.That(GrantRenewable(tx, grant, []), "grant_authority_changed", 409);
 		// Recovery grants need administrative MFA, and a missing code is passed as an empty
 		// string.
 		if (rights.Contains("recovery")) auth.AdministrativeMfa(tx, s.IdentityId, code ?? "");
-		if (d.HistoryPolicy != null) RequireFreshSharingBoundary(tx, s, resource, d);
+		// A share from history completes its preparation.
+		if (d.HistoryPolicy != null) { RequireFreshSharingBoundary(tx, s, resource, d); tx.Remove("sharing-preparation", d.Id); }
 		// The event is addressed to the recipient.
 		tx.Put("grant", grant.Id, grant.ScopeId, grant); tx.Emit(grant.ScopeId, "grant", grant.Id, grant.RecipientId, grant); return DisclosedGrant(tx, s, grant, false);
 	});

@@ -1,0 +1,152 @@
+using System.Text.Json.Nodes;
+
+namespace PasswordVault.Server.Tests;
+
+public class SharingTests
+{
+    /// <summary>An organization with an owner and a member (both unlocked) and a group "g1" holding a record "r1".</summary>
+    static async Task<(Vault Vault, Client Owner, Client Member, string Org)> Organization()
+    {
+        var vault = new Vault();
+        var owner = await vault.Owner(); var member = await vault.Member();
+        var org = await owner.CreateOrganization(); var admin = await owner.Unlock(org);
+        var invite = "i" + Guid.NewGuid().ToString("N")[..10];
+        await Client.Ok(admin.Act("/v1/invitations", "invitation.create", await admin.WithAuthority(org, new { id = invite, scopeId = org, recipientId = member.Id, role = "member", tokenHash = Crypto.Hash("token"), expires = Crypto.Now + 3600 }), owner.Code()));
+        var pending = (await member.Get("/v1/invitations")).AsArray().Single(i => i!["id"]!.GetValue<string>() == invite)!;
+        await Client.Ok(member.Act("/v1/invitations/accept", "invitation.accept", new { id = invite, scopeId = org, authorityRevision = pending["authorityRevision"]!.GetValue<long>(), authorityPrevious = pending["authorityHead"]?.GetValue<string>() }));
+        await Client.Ok(admin.Write(org, "g1"));
+        await Client.Ok(admin.Write(org, "r1", "record", "g1"));
+        return (vault, admin, await member.Unlock(org), org);
+    }
+
+    static async Task<HttpResponseMessage> Offer(Client sender, string org, string id, string recipient, string[] rights, string resource = "g1", string? parent = "initial-g1", int epoch = 1, string? code = null)
+        => await sender.Act("/v1/grants", "grant.offer", await sender.WithAuthority(org, new { id, scopeId = org, resourceId = resource, recipientId = recipient, rights, offer = Client.Cipher(), parentGrantId = parent, epoch }), code);
+
+    static Task<HttpResponseMessage> Accept(Client recipient, string id, int epoch = 1)
+        => recipient.Act("/v1/grants/accept", "grant.accept", new { id, envelope = Client.Cipher(), epoch });
+
+    static async Task<HttpResponseMessage> Revoke(Client sender, string org, string id)
+        => await sender.Act("/v1/grants/revoke", "grant.revoke", await sender.WithAuthority(org, new { id, scopeId = org }));
+
+    /// <summary>The rotation data moving the given resources (current revision and epoch read back) to epoch + 1.</summary>
+    static async Task<JsonObject> Rotation(Client owner, string org, params string[] ids)
+    {
+        var resources = new JsonArray();
+        foreach (var id in ids)
+        {
+            var r = (await owner.Get($"/v1/resources/{id}"))["resource"]!;
+            resources.Add(new JsonObject { ["id"] = id, ["scopeId"] = org, ["kind"] = r["kind"]!.GetValue<string>(), ["parentId"] = r["parentId"]?.GetValue<string>(), ["restricted"] = false, ["ciphertext"] = Client.Cipher(), ["baseRevision"] = r["revision"]!.GetValue<long>(), ["epoch"] = r["epoch"]!.GetValue<int>() + 1 });
+        }
+        return await owner.WithAuthority(org, new { scopeId = org, resources, envelopes = new { }, grantRecipients = new { }, accessProtocol = 2 });
+    }
+
+    [Fact]
+    public async Task Offer_accept_read_revoke_and_rotate()
+    {
+        var (vault, owner, member, org) = await Organization();
+        using var _ = vault;
+        await Client.Refused(member.Http.GetAsync("/v1/resources/r1"), 403, "resource_forbidden");
+        await Client.Ok(Offer(owner, org, "share1", member.Id, ["read"]));
+        var listed = (await member.Get("/v1/grants"))["grants"]!.AsArray().Single(g => g!["id"]!.GetValue<string>() == "share1")!;
+        Assert.Equal("pending", listed["state"]!.GetValue<string>());
+        await Client.Ok(Accept(member, "share1"));
+        Assert.Equal("r1", (await member.Get("/v1/resources/r1"))["resource"]!["id"]!.GetValue<string>());
+
+        Assert.True((await Client.Ok(Revoke(owner, org, "share1")))["rotationRequired"]!.GetValue<bool>());
+        await Client.Refused(member.Http.GetAsync("/v1/resources/r1"), 403, "resource_forbidden");
+        Assert.True((await owner.Get("/v1/resources/r1"))["resource"]!["rotationRequired"]!.GetValue<bool>());
+
+        var rotation = await Rotation(owner, org, "g1", "r1");
+        var pendingProof = owner.Action("keys.rotate", rotation, "rot1");
+        var fence = await owner.WithAuthority(org, new { scopeId = org, rotationId = "rot1", rotationHash = Crypto.Hash(pendingProof), resourceIds = new[] { "g1", "r1" } });
+        await Client.Ok(owner.Act("/v1/keys/rotation-fence", "keys.rotation-fence", fence, extra: new { rotationProof = pendingProof }));
+        await Client.Refused(owner.Post("/v1/keys/rotate", new { signed = pendingProof }), 409, "authority_revision_conflict");
+        var rotated = await Client.Ok(owner.Act("/v1/keys/rotate", "keys.rotate", await Rotation(owner, org, "g1", "r1")));
+        Assert.Equal(2, rotated["rotated"]!.AsArray().Count);
+        var r1 = (await owner.Get("/v1/resources/r1"))["resource"]!;
+        Assert.Equal(2, r1["epoch"]!.GetValue<int>());
+        Assert.False(r1["rotationRequired"]!.GetValue<bool>());
+    }
+
+    [Fact]
+    public async Task A_rejected_offer_cannot_be_accepted_and_asks_for_rotation()
+    {
+        var (vault, owner, member, org) = await Organization();
+        using var _ = vault;
+        await Client.Ok(Offer(owner, org, "share1", member.Id, ["read"]));
+        await Client.Ok(member.Act("/v1/grants/reject", "grant.reject", new { id = "share1" }));
+        await Client.Refused(Accept(member, "share1"), 403, "invalid_grant");
+        Assert.Equal("rejected", (await owner.Get("/v1/grants"))["grants"]!.AsArray().Single(g => g!["id"]!.GetValue<string>() == "share1")!["state"]!.GetValue<string>());
+        Assert.True((await owner.Get("/v1/resources/g1"))["resource"]!["rotationRequired"]!.GetValue<bool>());
+    }
+
+    [Fact]
+    public async Task A_share_from_history_is_prepared_by_rotation_then_offered()
+    {
+        var (vault, owner, member, org) = await Organization();
+        using var _ = vault;
+        var prepare = await Rotation(owner, org, "g1", "r1");
+        prepare["shareId"] = "share2"; prepare["shareRootId"] = "g1";
+        await Client.Ok(owner.Act("/v1/keys/rotate", "keys.rotate", prepare));
+        await Client.Refused(owner.Write(org, "r2", "record", "g1"), 409, "sharing_preparation_in_progress");
+        var offer = await owner.WithAuthority(org, new { id = "share2", scopeId = org, resourceId = "g1", recipientId = member.Id, rights = new[] { "read" }, offer = Client.Cipher(), parentGrantId = "initial-g1", epoch = 2, historyPolicy = "from-share" });
+        await Client.Ok(owner.Act("/v1/grants", "grant.offer", offer));
+        await Client.Ok(Accept(member, "share2", 2));
+        Assert.Equal(2, (await member.Get("/v1/resources/r1"))["resource"]!["epoch"]!.GetValue<int>());
+        await Client.Ok(owner.Write(org, "r2", "record", "g1", epoch: 1));
+    }
+
+    [Fact]
+    public async Task Cancelling_a_prepared_share_flags_its_subtree_for_rotation()
+    {
+        var (vault, owner, member, org) = await Organization();
+        using var _ = vault;
+        var prepare = await Rotation(owner, org, "g1", "r1");
+        prepare["shareId"] = "share2"; prepare["shareRootId"] = "g1";
+        await Client.Ok(owner.Act("/v1/keys/rotate", "keys.rotate", prepare));
+        var cancel = await Client.Ok(owner.Act("/v1/organizations/sharing-cancel", "organization.sharing-cancel", await owner.WithAuthority(org, new { scopeId = org, shareId = "share2", rootId = "g1" }), owner.Code()));
+        Assert.Equal(["g1", "r1"], cancel["restricted"]!.AsArray().Select(x => x!.GetValue<string>()).Order());
+        await Client.Refused(owner.Write(org, "r2", "record", "g1", epoch: 1), 409, "ancestor_key_rotation_required");
+        var offer = await owner.WithAuthority(org, new { id = "share2", scopeId = org, resourceId = "g1", recipientId = member.Id, rights = new[] { "read" }, offer = Client.Cipher(), parentGrantId = "initial-g1", epoch = 2, historyPolicy = "from-share" });
+        await Client.Refused(owner.Act("/v1/grants", "grant.offer", offer), 409, "resource_rotation_required");
+    }
+
+    [Fact]
+    public async Task Offers_outside_the_rules_are_refused()
+    {
+        var (vault, owner, member, org) = await Organization();
+        using var _ = vault;
+        await Client.Refused(Offer(owner, org, "stale", member.Id, ["read"], epoch: 2), 409, "stale_grant_epoch");
+        await Client.Refused(Offer(owner, org, "onrecord", member.Id, ["read", "share"], resource: "r1"), 400, "record_cannot_delegate_sharing");
+        await Client.Refused(Offer(owner, org, "recovery", member.Id, ["recovery"], parent: null), 401, "invalid_or_reused_mfa");
+        await Client.Ok(Offer(owner, org, "recovery", member.Id, ["recovery"], parent: null, code: owner.Code()));
+        await Client.Ok(Offer(owner, org, "share1", member.Id, ["read", "share"]));
+        await Client.Ok(Accept(member, "share1"));
+        await Client.Refused(Offer(member, org, "wider", owner.Id, ["read", "write"], parent: "share1"), 403, "resource_forbidden");
+        await Client.Ok(Offer(member, org, "narrow", owner.Id, ["read"], parent: "share1"));
+    }
+
+    [Fact]
+    public async Task A_revoked_offer_cannot_be_accepted()
+    {
+        var (vault, owner, member, org) = await Organization();
+        using var _ = vault;
+        await Client.Ok(Offer(owner, org, "share1", member.Id, ["read"]));
+        await Client.Ok(Revoke(owner, org, "share1"));
+        await Client.Refused(Accept(member, "share1"), 403, "invalid_grant");
+        await Client.Refused(Revoke(owner, org, "share1"), 409, "invalid_grant_state");
+    }
+
+    [Fact]
+    public async Task A_rotation_leaving_out_the_flagged_parent_group_is_refused()
+    {
+        var (vault, owner, member, org) = await Organization();
+        using var _ = vault;
+        await Client.Ok(Offer(owner, org, "share1", member.Id, ["read"]));
+        await Client.Ok(Accept(member, "share1"));
+        await Client.Ok(Revoke(owner, org, "share1"));
+        await Client.Refused(owner.Act("/v1/keys/rotate", "keys.rotate", await Rotation(owner, org, "r1")), 409, "ancestor_key_rotation_required");
+        await Client.Ok(owner.Act("/v1/keys/rotate", "keys.rotate", await Rotation(owner, org, "g1")));
+        await Client.Ok(owner.Act("/v1/keys/rotate", "keys.rotate", await Rotation(owner, org, "r1")));
+    }
+}
