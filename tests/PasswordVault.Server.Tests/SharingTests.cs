@@ -37,7 +37,16 @@ public class SharingTests
             var r = (await owner.Get($"/v1/resources/{id}"))["resource"]!;
             resources.Add(new JsonObject { ["id"] = id, ["scopeId"] = org, ["kind"] = r["kind"]!.GetValue<string>(), ["parentId"] = r["parentId"]?.GetValue<string>(), ["restricted"] = false, ["ciphertext"] = Client.Cipher(), ["baseRevision"] = r["revision"]!.GetValue<long>(), ["epoch"] = r["epoch"]!.GetValue<int>() + 1 });
         }
-        return await owner.WithAuthority(org, new { scopeId = org, resources, envelopes = new { }, grantRecipients = new { }, accessProtocol = 2 });
+        return await Authority(owner, org, new JsonObject { ["scopeId"] = org, ["resources"] = resources, ["envelopes"] = new JsonObject(), ["grantRecipients"] = new JsonObject(), ["accessProtocol"] = 2 });
+    }
+
+    /// <summary>The data with the scope's authority revision and head added, read as a client that
+    /// resolves rotation proof references.</summary>
+    static async Task<JsonObject> Authority(Client c, string scope, JsonObject data)
+    {
+        var page = await c.Get($"/v1/scopes/{scope}/authorization?proofRefs=1");
+        data["authorityRevision"] = page["authorityRevision"]!.GetValue<long>(); data["authorityPrevious"] = page["authorityHead"]?.GetValue<string>();
+        return data;
     }
 
     [Fact]
@@ -148,5 +157,64 @@ public class SharingTests
         await Client.Refused(owner.Act("/v1/keys/rotate", "keys.rotate", await Rotation(owner, org, "r1")), 409, "ancestor_key_rotation_required");
         await Client.Ok(owner.Act("/v1/keys/rotate", "keys.rotate", await Rotation(owner, org, "g1")));
         await Client.Ok(owner.Act("/v1/keys/rotate", "keys.rotate", await Rotation(owner, org, "r1")));
+    }
+
+    /// <summary>Posts a personal-scope statement with its authority link and, for a rotation, a view of
+    /// each resource and grant, all signed over the statement's own claims.</summary>
+    static async Task<HttpResponseMessage> Personal(Client c, string path, string op, JsonObject data, string[] resources, string[] grants, string? code = null)
+    {
+        var scope = data["scopeId"]!.GetValue<string>(); var iat = Crypto.Now; var jti = Guid.NewGuid().ToString("N");
+        string Sign(string o, JsonNode d) => Client.Jws(c.ContentKey, "pv-action+jwt", new { iss = c.Id, sub = c.DeviceId, aud = Vault.Origin + "/v1", iat, exp = iat + 120, jti, op = o, data = d });
+        var signed = Sign(op, data);
+        JsonObject Pick(JsonNode? from, string? key) => key == null ? new() : new() { [key] = from![key]!.DeepClone() };
+        JsonObject Projection(string kind, JsonNode resource, string? grant) => new() { ["scopeId"] = scope, ["authorityRevision"] = data["authorityRevision"]!.DeepClone(), ["authorityPrevious"] = data["authorityPrevious"]?.DeepClone(), ["originalProofHash"] = Crypto.Hash(signed), ["projection"] = kind, ["resources"] = new JsonArray(resource), ["envelopes"] = Pick(data["envelopes"], grant), ["grantRecipients"] = Pick(data["grantRecipients"], grant), ["accessProtocol"] = 2 };
+        var items = op == "keys.rotate" ? data["resources"]!.AsArray().ToDictionary(r => r!["id"]!.GetValue<string>(), r => r!) : [];
+        var resourceViews = items.ToDictionary(p => p.Key, p => Sign(op, Projection("resource", p.Value.DeepClone(), null)));
+        var grantViews = op == "keys.rotate" ? grants.ToDictionary(g => g, g => { var r = items[data["grantRecipients"]![g]!["resourceId"]!.GetValue<string>()]; return Sign(op, Projection("grant", new JsonObject { ["id"] = r["id"]!.DeepClone(), ["scopeId"] = scope, ["epoch"] = r["epoch"]!.DeepClone(), ["baseRevision"] = r["baseRevision"]!.DeepClone() }, g)); }) : [];
+        string H(string kind, string id) => Crypto.Hash($"{scope}/{kind}/{id}");
+        JsonArray Ids(string kind, string[] ids) => new(ids.Select(id => (JsonNode?)H(kind, id)).OrderBy(x => x!.GetValue<string>(), StringComparer.Ordinal).ToArray());
+        JsonObject Views(string kind, Dictionary<string, string> views) => new(views.Select(p => KeyValuePair.Create(H(kind, p.Key), (JsonNode?)Crypto.Hash(p.Value))));
+        var link = new JsonObject { ["scopeId"] = scope, ["authorityRevision"] = data["authorityRevision"]!.DeepClone(), ["authorityPrevious"] = data["authorityPrevious"]?.DeepClone(), ["entry"] = Crypto.Hash(signed), ["operation"] = op, ["resourceIds"] = Ids("resource", resources), ["grantIds"] = Ids("grant", grants), ["resourceViews"] = Views("resource", resourceViews), ["grantViews"] = Views("grant", grantViews) };
+        return await c.Post(path, new { signed, code, authorityLink = Sign("authority.link", link), resourceViews, grantViews });
+    }
+
+    static async Task<HttpResponseMessage> PersonalRotation(Client owner, string scope, string recipient)
+    {
+        var data = await Rotation(owner, scope, "pg");
+        data["envelopes"] = new JsonObject { ["pshare"] = Client.Cipher() };
+        data["grantRecipients"] = new JsonObject { ["pshare"] = new JsonObject { ["recipientId"] = recipient, ["resourceId"] = "pg", ["rights"] = new JsonArray("owner") } };
+        return await Personal(owner, "/v1/keys/rotate", "keys.rotate", data, ["pg"], ["pshare"]);
+    }
+
+    [Fact]
+    public async Task A_personal_rotation_discloses_views_and_a_missing_view_asks_for_an_upgrade()
+    {
+        using var vault = new Vault(("Vault:Mode", "Public"));
+        var owner = await vault.Owner(); var friend = await vault.Member(); var scope = "personal-" + owner.Id;
+        await Client.Ok(owner.Act("/v1/resources", "resource.write", new { id = "pg", scopeId = scope, kind = "group", parentId = (string?)null, restricted = false, ciphertext = Client.Cipher(), baseRevision = 0, epoch = 1 }));
+        var offer = await owner.WithAuthority(scope, new { id = "pshare", scopeId = scope, resourceId = "pg", recipientId = friend.Id, rights = new[] { "owner" }, offer = Client.Cipher(), parentGrantId = (string?)null, epoch = 1 });
+        await Client.Refused(owner.Act("/v1/grants", "grant.offer", offer), 409, "personal_authority_link_required");
+        await Client.Ok(Personal(owner, "/v1/grants", "grant.offer", offer, ["pg"], ["pshare"]));
+        await Client.Ok(Accept(friend, "pshare"));
+        await Client.Ok(PersonalRotation(owner, scope, friend.Id));
+        await Client.Ok(Accept(friend, "pshare", 2));
+        var seen = (await friend.Get("/v1/resources/pg"))["resource"]!;
+        Assert.Equal(2, seen["epoch"]!.GetValue<int>());
+        Assert.False(seen["authorizationUpgradeRequired"]!.GetValue<bool>());
+        Assert.Equal("keys.rotate", Crypto.Text(Crypto.Peek(seen["proof"]!.GetValue<string>()), "op"));
+        Assert.Equal("resource", Crypto.Text(Crypto.Peek(seen["proof"]!.GetValue<string>()).GetProperty("data"), "projection"));
+
+        // A store written before views were kept holds the rotation without them.
+        vault.Store.Run(tx => { foreach (var d in tx.List<AuthorityDisclosure>("authority-disclosure", scope)) tx.Remove("authority-disclosure", d.ProofHash); return 0; });
+        seen = (await friend.Get("/v1/resources/pg"))["resource"]!;
+        Assert.True(seen["authorizationUpgradeRequired"]!.GetValue<bool>());
+        Assert.Equal("", seen["ciphertext"]!.GetValue<string>());
+        var upgrade = await Authority(owner, scope, new JsonObject { ["scopeId"] = scope, ["legacyGrants"] = new JsonArray() });
+        upgrade["approvalBindingRevision"] = upgrade["authorityRevision"]!.GetValue<long>();
+        await Client.Ok(Personal(owner, "/v1/organizations/authorization-upgrade", "organization.authorization-upgrade", upgrade, [], [], owner.Code()));
+        Assert.True((await owner.Get("/v1/resources/pg"))["resource"]!["rotationRequired"]!.GetValue<bool>());
+        await Client.Ok(PersonalRotation(owner, scope, friend.Id));
+        await Client.Ok(Accept(friend, "pshare", 3));
+        Assert.False((await friend.Get("/v1/resources/pg"))["resource"]!["authorizationUpgradeRequired"]!.GetValue<bool>());
     }
 }
