@@ -131,7 +131,7 @@ public sealed class Client
     /// writes that the authority journal covers carry them.</summary>
     public async Task<JsonObject> WithAuthority(string scope, object data)
     {
-        var page = await Get($"/v1/scopes/{scope}/authorization");
+        var page = await Get($"/v1/scopes/{scope}/authorization?proofRefs=1");
         var node = JsonSerializer.SerializeToNode(data, new JsonSerializerOptions(JsonSerializerDefaults.Web))!.AsObject();
         node["authorityRevision"] = page["authorityRevision"]!.GetValue<long>();
         node["authorityPrevious"] = page["authorityHead"]?.GetValue<string>();
