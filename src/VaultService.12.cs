@@ -6,12 +6,12 @@ namespace PasswordVault.Server;
 public sealed partial class VaultService{
     /// <summary>
     /// Events after the given sequence that are addressed to everyone or to the caller; resource
-    /// events only where the caller may read the resource.
+    /// events only where the caller may read the resource, as the disclosed view the caller may see.
     /// </summary>
     public object Changes(Session s,string scope,long after,int limit)=>store.Run(tx=>{
         Auth.Access(tx,s,scope);NeedScope(tx,s.IdentityId,scope);Require.That(after>=0&&limit is>0 and<=500,"invalid_limit",400);
         var events=tx.Changes(scope,after,limit);
-        return new{events=events.Where(e=>(e.Audience=="*"||e.Audience==s.IdentityId)&&(e.Kind!="resource"||tx.Get<Resource>("resource",e.ObjectId) is{}r&&(Rights(tx,s.IdentityId,r).Contains("read")||RotationRead(tx,s.IdentityId,r)))).Select(e=>new{e.Sequence,e.Kind,e.ObjectId,payload=JsonSerializer.Deserialize<JsonElement>(e.Payload)}).ToArray(),next=events.Count>0?events[^1].Sequence:after,more=events.Count==limit};});
+        return new{events=events.Where(e=>(e.Audience=="*"||e.Audience==s.IdentityId)&&(e.Kind!="resource"||tx.Get<Resource>("resource",e.ObjectId) is{}r&&(Rights(tx,s.IdentityId,r).Contains("read")||RotationRead(tx,s.IdentityId,r)))).Select(e=>new{e.Sequence,e.Kind,e.ObjectId,payload=e.Kind=="resource"?JsonSerializer.SerializeToElement(DisclosedResource(tx,s,JsonSerializer.Deserialize<Resource>(e.Payload,Store.Json)!),Store.Json):JsonSerializer.Deserialize<JsonElement>(e.Payload)}).ToArray(),next=events.Count>0?events[^1].Sequence:after,more=events.Count==limit};});
     public object Authorization(Session s,string scope,int after,string? snapshot,bool proofRefs)=>store.Run(tx=>AuthorizationPage(tx,s,scope,after,proofRefs,snapshot));
     /// <summary>
     /// Returns the page of authorization items starting at index after. A non-null snapshot must
