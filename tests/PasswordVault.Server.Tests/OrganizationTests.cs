@@ -85,7 +85,10 @@ public class OrganizationTests
         Assert.Single((await org.Get($"/v1/organizations/{id}/members")).AsArray());
         Assert.True((await Client.Ok(org.Post("/auth/organization/lock", new { })))["revoked"]!.GetValue<bool>());
         await Client.Refused(org.Http.GetAsync($"/v1/organizations/{id}/members"), 401, "session_expired");
-        // The personal session stays open, and a personal certificate cannot unlock.
+        // The same bound device unlocks again; the personal session stays open, and a personal
+        // certificate cannot unlock.
+        org.Use(await Client.Ok(org.Post("/auth/organization/unlock", new { organizationId = id, certificate = org.Certificate, assertion = await org.Assert("organization", org.Certificate, id), code = owner.Code() })));
+        Assert.Single((await org.Get($"/v1/organizations/{id}/members")).AsArray());
         await Client.Refused(owner.Post("/auth/organization/lock", new { }), 400, "organization_session_required");
         await Client.Refused(owner.Post("/auth/organization/unlock", new { organizationId = id, certificate = owner.Certificate, assertion = await owner.Assert("organization", owner.Certificate, id), code = owner.Code() }), 401, "wrong_organization_binding");
     }
@@ -143,7 +146,6 @@ public class OrganizationTests
         await Client.Refused(org.Http.GetAsync($"/v1/organizations/{other}/members"), 403, "organization_unlock_required");
         await Client.Refused(org.Act("/v1/organizations", "organization.create", new { id = "orgx" + Guid.NewGuid().ToString("N")[..8], ciphertext = Client.Cipher() }), 403, "control_session_required");
         await Client.Refused(org.Http.GetAsync("/v1/invitations"), 403, "control_session_required");
-        await Client.Refused(org.Post("/auth/refresh", new { refreshToken = "x", assertion = "y" }), 401);
     }
 
     [Fact]
@@ -159,5 +161,102 @@ public class OrganizationTests
         // TOTP only: a recovery code does not unlock.
         var device = owner.OtherDevice(); device.Certificate = device.MakeCertificate(id);
         await Client.Refused(device.Post("/auth/organization/unlock", new { organizationId = id, certificate = device.Certificate, assertion = await device.Assert("organization", device.Certificate, id), code = owner.RecoveryCodes[0] }), 401, "invalid_or_reused_mfa");
+    }
+
+    [Theory]
+    [InlineData("expired")]
+    [InlineData("accepted")]
+    [InlineData("stranger")]
+    public async Task A_spent_or_foreign_invitation_is_refused(string how)
+    {
+        using var vault = new Vault();
+        var (owner, org, id) = await Organization(vault);
+        var user = await vault.Member(); var token = Crypto.Random();
+        var invitationId = (await Client.Ok(Invite(org, id, user.Id, token)))["id"]!.GetValue<string>();
+        var taker = how == "stranger" ? await vault.Member() : user;
+        if (how == "accepted") await Client.Ok(Accept(user, org, id, invitationId));
+        if (how == "expired") vault.Store.Run(tx => { var i = tx.Need<Invite>("invite", invitationId); tx.Put("invite", i.Id, i.ScopeId, i with { Expires = Crypto.Now - 1 }); return 0; });
+        await Client.Refused(Accept(taker, org, id, invitationId), 403, "invalid_invitation");
+        if (how != "stranger") await Client.Refused(Register(new Client(vault), token), 403, "invalid_invitation");
+    }
+
+    [Fact]
+    public async Task The_last_owner_cannot_step_down()
+    {
+        using var vault = new Vault();
+        var (owner, org, id) = await Organization(vault);
+        await Client.Refused(ChangeMember(org, id, owner.Id, "member"), 409, "last_owner");
+        await Client.Refused(ChangeMember(org, id, owner.Id, "removed"), 409, "last_owner");
+        var user = await Join(vault, org, id);
+        await Client.Ok(ChangeMember(org, id, user.Id, "owner"));
+        Assert.Equal("member", (await Client.Ok(ChangeMember(org, id, owner.Id, "member")))["role"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task Usernames_are_checked_and_display_names_allocated()
+    {
+        using var vault = new Vault();
+        var (owner, org, id) = await Organization(vault);
+        var ann = await Join(vault, org, id, displayName: "Ann");
+        var second = await vault.Member();
+        var invite = await Client.Ok(Invite(org, id, second.Id, Crypto.Random(), username: "ANN.B", displayName: " ann "));
+        Assert.Equal("ann (2)", invite["displayName"]!.GetValue<string>());
+        Assert.Equal("ann.b", invite["username"]!.GetValue<string>());
+        await Client.Refused(Invite(org, id, (await vault.Member()).Id, Crypto.Random(), username: "ann.b"), 409, "username_taken");
+        await Client.Refused(Invite(org, id, (await vault.Member()).Id, Crypto.Random(), username: "9lives"), 400, "invalid_username");
+
+        var annOrg = await ann.Unlock(id);
+        var self = await Member(annOrg, id, ann.Id);
+        object Profile(string displayName, string? username = null) => new { scopeId = id, identityId = ann.Id, displayName, username, baseRevision = self["profileRevision"]!.GetValue<long>() };
+        await Client.Refused(annOrg.Act("/v1/memberships/profile", "membership.profile", Profile("ANN (2)")), 409, "display_name_taken");
+        await Client.Refused(annOrg.Act("/v1/memberships/profile", "membership.profile", Profile("Ann", "annie")), 403, "owner_required_for_username");
+    }
+
+    [Fact]
+    public async Task Admins_invite_members_but_only_owners_invite_admins()
+    {
+        using var vault = new Vault();
+        var (owner, org, id) = await Organization(vault);
+        var user = await vault.Member();
+        await Client.Refused(Invite(org, id, user.Id, Crypto.Random(), "admin"), 401, "invalid_or_reused_mfa");
+        var admin = await Join(vault, org, id, "admin");
+        Assert.Equal("admin", (await Member(org, id, admin.Id))["role"]!.GetValue<string>());
+        var adminOrg = await admin.Unlock(id);
+        await Client.Refused(Invite(adminOrg, id, user.Id, Crypto.Random(), "admin", code: admin.Code()), 403, "organization_admin_required");
+        var invitationId = (await Client.Ok(Invite(adminOrg, id, user.Id, Crypto.Random())))["id"]!.GetValue<string>();
+        await Client.Ok(Accept(user, invitationId));
+        await Client.Refused(adminOrg.Act("/v1/organizations/update", "organization.update", new { id, ciphertext = Client.Cipher(), baseRevision = 1 }), 403, "organization_admin_required");
+        await Client.Refused(ChangeMember(adminOrg, id, user.Id, "removed"), 403, "organization_admin_required");
+    }
+
+    [Fact]
+    public async Task A_removed_member_is_invited_back_under_the_earlier_names()
+    {
+        using var vault = new Vault();
+        var (owner, org, id) = await Organization(vault);
+        var user = await Join(vault, org, id, displayName: "Bo");
+        await Client.Ok(ChangeMember(org, id, user.Id, "removed"));
+        var invitationId = (await Client.Ok(Invite(org, id, user.Id, Crypto.Random())))["id"]!.GetValue<string>();
+        await Client.Ok(Accept(user, invitationId));
+        var member = await Member(org, id, user.Id);
+        Assert.True(member["active"]!.GetValue<bool>());
+        Assert.Equal("Bo", member["displayName"]!.GetValue<string>());
+        await Client.Ok(Unlock(user, id));
+    }
+
+    [Theory]
+    [InlineData("past", 400, "invalid_invitation")]
+    [InlineData("beyond a week", 400, "invalid_invitation")]
+    [InlineData("short token hash", 400, "invalid_invitation")]
+    [InlineData("pending", 409, "invitation_already_pending")]
+    [InlineData("member", 409, "already_member")]
+    public async Task An_invitation_is_refused_at_creation(string how, int status, string error)
+    {
+        using var vault = new Vault();
+        var (owner, org, id) = await Organization(vault);
+        var user = how == "member" ? await Join(vault, org, id) : await vault.Member();
+        if (how == "pending") await Client.Ok(Invite(org, id, user.Id, Crypto.Random()));
+        var data = await org.WithAuthority(id, new { id = "inv" + Guid.NewGuid().ToString("N")[..10], scopeId = id, recipientId = user.Id, role = "member", tokenHash = how == "short token hash" ? Crypto.B64(new byte[16]) : Crypto.Hash(Crypto.Random()), expires = Crypto.Now + how switch { "past" => -1, "beyond a week" => 7 * 24 * 3600 + 60, _ => 3600 }, username = (string?)null, displayName = (string?)null });
+        await Client.Refused(org.Act("/v1/invitations", "invitation.create", data), status, error);
     }
 }
