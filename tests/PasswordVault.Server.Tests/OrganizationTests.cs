@@ -11,8 +11,8 @@ public class OrganizationTests
         var owner = await vault.Owner(); var id = await owner.CreateOrganization();
         return (owner, await owner.Unlock(id), id);
     }
-    static Task<HttpResponseMessage> Invite(Client org, string scope, string recipient, string token, string role = "member", string? username = null, string? displayName = null, long? expires = null, string? code = null, string? id = null)
-        => org.WithAuthority(scope, new { id = id ?? "inv" + Guid.NewGuid().ToString("N")[..10], scopeId = scope, recipientId = recipient, role, tokenHash = Crypto.Hash(token), expires = expires ?? Crypto.Now + 3600, username, displayName })
+    static Task<HttpResponseMessage> Invite(Client org, string scope, string recipient, string token, string role = "member", string? username = null, string? displayName = null, string? code = null)
+        => org.WithAuthority(scope, new { id = "inv" + Guid.NewGuid().ToString("N")[..10], scopeId = scope, recipientId = recipient, role, tokenHash = Crypto.Hash(token), expires = Crypto.Now + 3600, username, displayName })
             .ContinueWith(data => org.Act("/v1/invitations", "invitation.create", data.Result, code)).Unwrap();
     /// <summary>The invitee accepts the invitation listed for them, signed against the authority head the list shows.</summary>
     static async Task<HttpResponseMessage> Accept(Client user, string invitationId)
@@ -20,9 +20,10 @@ public class OrganizationTests
         var invite = (await user.Get("/v1/invitations")).AsArray().Single(i => i!["id"]!.GetValue<string>() == invitationId)!;
         return await user.Act("/v1/invitations/accept", "invitation.accept", new { id = invitationId, scopeId = invite["scopeId"]!.GetValue<string>(), authorityRevision = invite["authorityRevision"]!.GetValue<long>(), authorityPrevious = invite["authorityHead"]?.GetValue<string>() });
     }
-    /// <summary>Invites a new user, who accepts; returns the member's personal client.</summary>
+    /// <summary>Accepts against the authority head read by the organization session (also for invitations the list hides).</summary>
     static async Task<HttpResponseMessage> Accept(Client user, Client org, string scope, string invitationId)
         => await user.Act("/v1/invitations/accept", "invitation.accept", await org.WithAuthority(scope, new { id = invitationId, scopeId = scope }));
+    /// <summary>Invites a new user, who accepts; returns the member's personal client.</summary>
     static async Task<Client> Join(Vault vault, Client org, string scope, string role = "member", string? displayName = null)
     {
         var user = await vault.Member();
