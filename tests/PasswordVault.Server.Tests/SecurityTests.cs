@@ -1,0 +1,105 @@
+using System.Text.Json.Nodes;
+using static PasswordVault.Server.Tests.Client;
+
+namespace PasswordVault.Server.Tests;
+
+public class SecurityTests
+{
+    /// <summary>An organization with a top-level group "g1" and a record "r1" in it, written by the owner.</summary>
+    static async Task<(Vault Vault, Client Owner, string Org)> Organization()
+    {
+        var vault = new Vault();
+        var personal = await vault.Owner();
+        var org = await personal.CreateOrganization();
+        var owner = await personal.Unlock(org);
+        await Ok(owner.Write(org, "g1"));
+        await Ok(owner.Write(org, "r1", "record", "g1"));
+        return (vault, owner, org);
+    }
+
+    /// <summary>Registers a user, has the owner invite them and returns their organization session.</summary>
+    static async Task<Client> Join(Client owner, string org, string role = "member")
+    {
+        var personal = await owner.Vault.Member();
+        var id = "inv" + Guid.NewGuid().ToString("N")[..10];
+        var invite = new { id, scopeId = org, recipientId = personal.Id, role, tokenHash = Crypto.Hash(id), expires = Crypto.Now + 3600 };
+        await Ok(owner.Act("/v1/invitations", "invitation.create", await owner.WithAuthority(org, invite), owner.Code()));
+        var listed = (await personal.Get("/v1/invitations")).AsArray().Single(i => i!["id"]!.GetValue<string>() == id)!;
+        await Ok(personal.Act("/v1/invitations/accept", "invitation.accept", new { id, scopeId = org, authorityRevision = listed["authorityRevision"]!.GetValue<long>(), authorityPrevious = listed["authorityHead"]?.GetValue<string>() }));
+        return await personal.Unlock(org);
+    }
+
+    /// <summary>The owner offers rights on a group it created; the recipient accepts.</summary>
+    static async Task<string> Share(Client owner, Client recipient, string org, string resourceId, string[] rights, long? expiresAt = null)
+    {
+        var id = "gr" + Guid.NewGuid().ToString("N")[..10];
+        var offer = new { id, scopeId = org, resourceId, recipientId = recipient.Id, rights, offer = Cipher(), parentGrantId = "initial-" + resourceId, epoch = 1, expiresAt };
+        await Ok(owner.Act("/v1/grants", "grant.offer", await owner.WithAuthority(org, offer), owner.Code()));
+        await Ok(recipient.Act("/v1/grants/accept", "grant.accept", new { id, envelope = Cipher(), epoch = 1 }));
+        return id;
+    }
+
+    /// <summary>A signed organization security action with the authority base and a fresh MFA code.</summary>
+    static async Task<HttpResponseMessage> Secure(Client actor, string org, string route, object data)
+        => await actor.Act("/v1/organizations/" + route, "organization." + route, await actor.WithAuthority(org, data), actor.Code());
+
+    /// <summary>The custodian rotates the given items to their next epoch.</summary>
+    static async Task<HttpResponseMessage> Rotate(Client custodian, string org, params string[] ids)
+    {
+        var resources = new List<object>();
+        foreach (var id in ids)
+        {
+            var r = (await custodian.Get("/v1/resources/" + id))["resource"]!;
+            resources.Add(new { id, scopeId = org, kind = r["kind"]!.GetValue<string>(), parentId = r["parentId"]?.GetValue<string>(), restricted = r["restricted"]!.GetValue<bool>(), ciphertext = Cipher(), baseRevision = r["revision"]!.GetValue<long>(), epoch = r["epoch"]!.GetValue<int>() + 1, deleted = false });
+        }
+        return await custodian.Act("/v1/keys/rotate", "keys.rotate", await custodian.WithAuthority(org, new { scopeId = org, resources, envelopes = new { }, grantRecipients = new { }, accessProtocol = 2 }));
+    }
+
+    [Fact]
+    public async Task Reports_show_members_access_incidents_audit_and_governance()
+    {
+        var (vault, owner, org) = await Organization();
+        using var _ = vault;
+        var member = await Join(owner, org);
+        await Share(owner, member, org, "g1", ["read"]);
+        var admin = await owner.Get($"/v1/organizations/{org}/administration");
+        Assert.Equal(2, admin["overview"]!["activeMembers"]!.GetValue<int>());
+        Assert.Contains(admin["grant"]!.AsArray(), g => g!["recipientId"]!.GetValue<string>() == member.Id && g["active"]!.GetValue<bool>());
+        var access = await owner.Get($"/v1/organizations/{org}/access?identityId={member.Id}");
+        Assert.Equal(["r1", "g1"], access["rows"]!.AsArray().Select(r => r!["resourceId"]!.GetValue<string>()).Order().Reverse());
+        Assert.Equal(["read"], access["rows"]![0]!["access"]!.AsArray().Select(x => x!.GetValue<string>()));
+        Assert.Empty((await owner.Get($"/v1/organizations/{org}/incidents"))["items"]!.AsArray());
+        var audit = await owner.Get($"/v1/organizations/{org}/audit");
+        Assert.NotNull(audit["snapshot"]);
+        var governance = await owner.Get($"/v1/organizations/{org}/governance");
+        Assert.NotNull(governance);
+    }
+
+    [Fact]
+    public async Task Suspending_a_compromised_member_opens_an_incident_that_closes_once_items_are_rotated()
+    {
+        var (vault, owner, org) = await Organization();
+        using var _ = vault;
+        var member = await Join(owner, org);
+        await Share(owner, member, org, "g1", ["read"]);
+        var suspended = await Ok(Secure(owner, org, "member-security", new { scopeId = org, identityId = member.Id, suspended = true, incidentId = "inc1", reason = "phished", kind = "compromise" }));
+        Assert.True(suspended["member"]!["suspended"]!.GetValue<bool>());
+        var incident = suspended["incident"]!;
+        Assert.Equal(["g1", "r1"], incident["items"]!.AsArray().Select(i => i!["resourceId"]!.GetValue<string>()).Order());
+        Assert.All(incident["items"]!.AsArray(), i => Assert.Equal(2, i!["targetEpoch"]!.GetValue<int>()));
+        Assert.True((await owner.Get("/v1/resources/r1"))["resource"]!["rotationRequired"]!.GetValue<bool>());
+        await Refused(member.Http.GetAsync($"/v1/scopes/{org}/resources"), 401);
+        var listed = (await owner.Get($"/v1/organizations/{org}/incidents"))["items"]!.AsArray().Single()!;
+        Assert.Equal("open", listed["status"]!.GetValue<string>());
+
+        long revision = 1;
+        foreach (var item in new[] { "g1", "r1" })
+            await Ok(Secure(owner, org, "incident-update", new { scopeId = org, id = "inc1", baseRevision = revision++, resourceId = item, credentialStatus = "replaced", note = "new password" }));
+        await Refused(Secure(owner, org, "incident-update", new { scopeId = org, id = "inc1", baseRevision = revision, close = true }), 409, "incident_remediation_incomplete");
+        await Ok(Rotate(owner, org, "g1", "r1"));
+        var closed = await Ok(Secure(owner, org, "incident-update", new { scopeId = org, id = "inc1", baseRevision = revision, close = true }));
+        Assert.Equal("closed", closed["incident"]!["status"]!.GetValue<string>());
+        Assert.All(closed["incident"]!["items"]!.AsArray(), i => Assert.Equal("completed", i!["status"]!.GetValue<string>()));
+        Assert.Contains((await owner.Get($"/v1/organizations/{org}/audit"))["events"]!.AsArray(), e => e!["action"]!.GetValue<string>() == "incident.closed");
+    }
+}
