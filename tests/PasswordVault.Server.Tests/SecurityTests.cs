@@ -102,4 +102,94 @@ public class SecurityTests
         Assert.All(closed["incident"]!["items"]!.AsArray(), i => Assert.Equal("completed", i!["status"]!.GetValue<string>()));
         Assert.Contains((await owner.Get($"/v1/organizations/{org}/audit"))["events"]!.AsArray(), e => e!["action"]!.GetValue<string>() == "incident.closed");
     }
+
+    [Fact]
+    public async Task Device_security_ends_a_members_sessions_and_blocks_a_device()
+    {
+        var (vault, owner, org) = await Organization();
+        using var _ = vault;
+        var member = await Join(owner, org);
+        await Ok(Secure(owner, org, "device-security", new { scopeId = org, identityId = member.Id, action = "end-sessions" }));
+        await Refused(member.Http.GetAsync($"/v1/scopes/{org}/resources"), 401);
+        var again = await member.Unlock(org);
+        await Refused(Secure(owner, org, "device-security", new { scopeId = org, identityId = member.Id, action = "block-device" }), 400, "device_required");
+        await Ok(Secure(owner, org, "device-security", new { scopeId = org, identityId = member.Id, action = "block-device", deviceId = again.DeviceId }));
+        await Refused(again.Http.GetAsync($"/v1/scopes/{org}/resources"), 401);
+        var devices = (await owner.Get($"/v1/organizations/{org}/administration"))["device"]!.AsArray();
+        Assert.True(devices.Single(d => d!["id"]!.GetValue<string>() == again.DeviceId)!["revoked"]!.GetValue<bool>());
+        await Refused(again.Post("/auth/organization/unlock", new { organizationId = org, certificate = again.Certificate, assertion = await again.Assert("organization", again.Certificate, org), code = again.Code() }), 401);
+    }
+
+    [Fact]
+    public async Task Access_revoke_removes_a_members_grant_and_opens_a_rotation_incident()
+    {
+        var (vault, owner, org) = await Organization();
+        using var _ = vault;
+        var member = await Join(owner, org);
+        var grant = await Share(owner, member, org, "g1", ["read"]);
+        var revoked = await Ok(Secure(owner, org, "access-revoke", new { scopeId = org, identityId = member.Id, resourceId = "g1", reason = "left the team" }));
+        Assert.Equal([grant], revoked["removed"]!.AsArray().Select(x => x!.GetValue<string>()));
+        Assert.Equal(["g1", "r1"], revoked["impacted"]!.AsArray().Select(x => x!.GetValue<string>()).Order());
+        Assert.Equal("access-revocation", revoked["incident"]!["kind"]!.GetValue<string>());
+        Assert.Empty((await owner.Get($"/v1/organizations/{org}/access?identityId={member.Id}"))["rows"]!.AsArray().Where(r => r!["access"]!.AsArray().Count > 0));
+        await Refused(member.Http.GetAsync("/v1/resources/r1"), 403);
+        await Refused(Secure(owner, org, "access-revoke", new { scopeId = org, identityId = member.Id, resourceId = "g1", reason = "again" }), 409, "no_access_to_revoke");
+    }
+
+    [Fact]
+    public async Task Reports_and_security_actions_are_refused_to_a_plain_member()
+    {
+        var (vault, owner, org) = await Organization();
+        using var _ = vault;
+        var member = await Join(owner, org);
+        await Refused(member.Http.GetAsync($"/v1/organizations/{org}/administration"), 403, "organization_admin_required");
+        await Refused(Secure(member, org, "member-security", new { scopeId = org, identityId = owner.Id, suspended = true, incidentId = "inc3", reason = "takeover" }), 403, "organization_admin_required");
+    }
+
+    [Fact]
+    public async Task A_suspended_member_cannot_unlock_until_restored()
+    {
+        var (vault, owner, org) = await Organization();
+        using var _ = vault;
+        var member = await Join(owner, org);
+        await Ok(Secure(owner, org, "member-security", new { scopeId = org, identityId = member.Id, suspended = true, incidentId = "inc2", reason = "stolen laptop" }));
+        var fresh = member.OtherDevice(); fresh.Certificate = fresh.MakeCertificate(org);
+        await Refused(fresh.Post("/auth/organization/unlock", new { organizationId = org, certificate = fresh.Certificate, assertion = await fresh.Assert("organization", fresh.Certificate, org), code = fresh.Code() }), 403);
+        await Ok(Secure(owner, org, "member-security", new { scopeId = org, identityId = member.Id, suspended = false }));
+        await member.Unlock(org);
+    }
+
+    [Fact]
+    public async Task Incident_updates_need_an_independent_reviewer_the_current_revision_and_finished_items()
+    {
+        var (vault, owner, org) = await Organization();
+        using var _ = vault;
+        var admin = await Join(owner, org, "admin");
+        await Share(owner, admin, org, "g1", ["read"]);
+        var id = (await Ok(Secure(owner, org, "access-revoke", new { scopeId = org, identityId = admin.Id, resourceId = "g1", reason = "role change" })))["incident"]!["id"]!.GetValue<string>();
+        await Refused(Secure(admin, org, "incident-update", new { scopeId = org, id, baseRevision = 1, note = "all fine" }), 403, "independent_incident_reviewer_required");
+        await Refused(Secure(owner, org, "incident-update", new { scopeId = org, id, baseRevision = 0, note = "stale" }), 409, "incident_revision_conflict");
+        await Ok(Rotate(owner, org, "g1", "r1"));
+        await Refused(Secure(owner, org, "incident-update", new { scopeId = org, id, baseRevision = 1, close = true }), 409, "incident_remediation_incomplete");
+        await Ok(Secure(owner, org, "incident-update", new { scopeId = org, id, baseRevision = 1, resourceId = "g1", credentialStatus = "not-required" }));
+        await Ok(Secure(owner, org, "incident-update", new { scopeId = org, id, baseRevision = 2, resourceId = "r1", credentialStatus = "replaced" }));
+        await Ok(Secure(owner, org, "incident-update", new { scopeId = org, id, baseRevision = 3, close = true }));
+        await Refused(Secure(owner, org, "incident-update", new { scopeId = org, id, baseRevision = 4, note = "reopen" }), 409, "incident_revision_conflict");
+    }
+
+    [Fact]
+    public async Task Access_report_pages_under_a_snapshot_that_a_change_invalidates()
+    {
+        var (vault, owner, org) = await Organization();
+        using var _ = vault;
+        var member = await Join(owner, org);
+        await Share(owner, member, org, "g1", ["read"]);
+        var first = await owner.Get($"/v1/organizations/{org}/access?limit=1");
+        Assert.True(first["more"]!.GetValue<bool>());
+        var snapshot = first["snapshot"]!.GetValue<string>();
+        var second = await owner.Get($"/v1/organizations/{org}/access?limit=1&after={first["after"]}&snapshot={snapshot}");
+        Assert.NotEqual(first["rows"]![0]!.ToJsonString(), second["rows"]![0]!.ToJsonString());
+        await Ok(owner.Write(org, "r2", "record", "g1"));
+        await Refused(owner.Http.GetAsync($"/v1/organizations/{org}/access?limit=1&after={second["after"]}&snapshot={snapshot}"), 409, "access_snapshot_changed");
+    }
 }
