@@ -210,8 +210,8 @@ public sealed partial class VaultService
 		string[] rights = [.. d.Rights.Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal)];
 		Require.That(rights.All(r => r == "recovery" || (resource.Kind == "group" ? GroupRights : RecordRights).Contains(r)), "invalid_grant_rights", 400);
 		var grant = new Grant(d.Id, scope.Id, resource.Id, s.IdentityId, d.RecipientId, rights, d.Offer, a.Signed, d.ParentGrantId, Epoch: d.Epoch, ExpiresAt: d.ExpiresAt, TeamId: d.TeamId, Justification: d.Justification, TeamRevision: d.TeamRevision);
-		// The sender must hold every offered right, and the parent grant must still support them.
-		Require.That(Rights(tx, s.IdentityId, resource).IsSupersetOf(rights), "resource_forbidden", 403); Require.That(GrantRenewable(tx, grant, []), "grant_authority_changed", 409);
+		// The sender must hold every offered right (owner for recovery), and the parent grant must still support them.
+		Require.That(Rights(tx, s.IdentityId, resource).IsSupersetOf(rights.Select(r => r == "recovery" ? "owner" : r)), "resource_forbidden", 403); Require.That(GrantRenewable(tx, grant, []), "grant_authority_changed", 409);
 		// Recovery grants need administrative MFA, and a missing code is passed as an empty
 		// string.
 		if (rights.Contains("recovery")) auth.AdministrativeMfa(tx, s.IdentityId, code ?? "");

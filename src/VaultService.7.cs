@@ -213,7 +213,7 @@ public sealed partial class VaultService {
         if (tx.CustodyTransferAuthority.TryGetValue(scope, out var cached)) return cached;
         var removed = new HashSet<string>(StringComparer.Ordinal);
         var suspended = new HashSet<string>(StringComparer.Ordinal);
-        var moves = new Dictionary<string, List<(long Position, string Destination)>>(StringComparer.Ordinal);
+        var closure = new GovernanceClosure { tx = tx }; var moves = closure.moves;
         var transfers = new HashSet<string>(StringComparer.Ordinal);
         var voided = new HashSet<string>(StringComparer.Ordinal);
         void Move(string id, long position, string destination) {
@@ -228,10 +228,11 @@ public sealed partial class VaultService {
             if (op == "keys.rotate") {
                 var transferMap = Crypto.Data<RotationData>(action).CustodyTransfers;
                 if (transferMap is { Count: > 0 }) {
-                    // At that point in the log, transfers count only if every key is in the
-                    // suspended set and none is in the removed set. Otherwise every key of that
-                    // rotation is voided.
-                    if (transferMap.Keys.Any(removed.Contains) || !transferMap.Keys.All(id => suspended.Contains(id))) {
+                    // At that point in the log, transfers count only if every key's custodian is
+                    // in the suspended set and none is in the removed set. Otherwise every key of
+                    // that rotation is voided.
+                    var custodians = transferMap.Keys.Select(id => closure.IdentityAt(id, position) ?? "").ToArray();
+                    if (custodians.Any(removed.Contains) || !custodians.All(suspended.Contains)) {
                         foreach (var id in transferMap.Keys) voided.Add(id);
                         continue;
                     }

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
 using static PasswordVault.Server.Tests.Client;
 
 namespace PasswordVault.Server.Tests;
@@ -43,16 +44,17 @@ public class SecurityTests
     static async Task<HttpResponseMessage> Secure(Client actor, string org, string route, object data)
         => await actor.Act("/v1/organizations/" + route, "organization." + route, await actor.WithAuthority(org, data), actor.Code());
 
-    /// <summary>The custodian rotates the given items to their next epoch.</summary>
-    static async Task<HttpResponseMessage> Rotate(Client custodian, string org, params string[] ids)
+    /// <summary>The custodian rotates the given items to their next epoch, re-wrapping the given
+    /// grants (id, recipient, item, rights) and naming custody transfers; the items' revisions are
+    /// read from the administration report.</summary>
+    static async Task<HttpResponseMessage> Rotate(Client custodian, Client admin, string org, string[] ids, (string Id, string Recipient, string Resource, string[] Rights)[]? grants = null, Dictionary<string, string>? custodyTransfers = null)
     {
-        var resources = new List<object>();
-        foreach (var id in ids)
-        {
-            var r = (await custodian.Get("/v1/resources/" + id))["resource"]!;
-            resources.Add(new { id, scopeId = org, kind = r["kind"]!.GetValue<string>(), parentId = r["parentId"]?.GetValue<string>(), restricted = r["restricted"]!.GetValue<bool>(), ciphertext = Cipher(), baseRevision = r["revision"]!.GetValue<long>(), epoch = r["epoch"]!.GetValue<int>() + 1, deleted = false });
-        }
-        return await custodian.Act("/v1/keys/rotate", "keys.rotate", await custodian.WithAuthority(org, new { scopeId = org, resources, envelopes = new { }, grantRecipients = new { }, accessProtocol = 2 }));
+        var stored = (await admin.Get($"/v1/organizations/{org}/administration"))["resource"]!.AsArray();
+        var resources = ids.Select(id => stored.Single(r => r!["id"]!.GetValue<string>() == id)!).Select(r => new { id = r["id"]!.GetValue<string>(), scopeId = org, kind = r["kind"]!.GetValue<string>(), parentId = r["parentId"]?.GetValue<string>(), restricted = r["restricted"]!.GetValue<bool>(), ciphertext = Cipher(), baseRevision = r["revision"]!.GetValue<long>(), epoch = r["epoch"]!.GetValue<int>() + 1, deleted = false }).ToArray();
+        grants ??= [];
+        var envelopes = grants.ToDictionary(g => g.Id, _ => Cipher());
+        var recipients = grants.ToDictionary(g => g.Id, g => new { recipientId = g.Recipient, resourceId = g.Resource, rights = g.Rights });
+        return await custodian.Act("/v1/keys/rotate", "keys.rotate", await custodian.WithAuthority(org, new { scopeId = org, resources, envelopes, grantRecipients = recipients, custodyTransfers, accessProtocol = 2 }));
     }
 
     [Fact]
@@ -96,7 +98,7 @@ public class SecurityTests
         foreach (var item in new[] { "g1", "r1" })
             await Ok(Secure(owner, org, "incident-update", new { scopeId = org, id = "inc1", baseRevision = revision++, resourceId = item, credentialStatus = "replaced", note = "new password" }));
         await Refused(Secure(owner, org, "incident-update", new { scopeId = org, id = "inc1", baseRevision = revision, close = true }), 409, "incident_remediation_incomplete");
-        await Ok(Rotate(owner, org, "g1", "r1"));
+        await Ok(Rotate(owner, owner, org, ["g1", "r1"]));
         var closed = await Ok(Secure(owner, org, "incident-update", new { scopeId = org, id = "inc1", baseRevision = revision, close = true }));
         Assert.Equal("closed", closed["incident"]!["status"]!.GetValue<string>());
         Assert.All(closed["incident"]!["items"]!.AsArray(), i => Assert.Equal("completed", i!["status"]!.GetValue<string>()));
@@ -131,7 +133,7 @@ public class SecurityTests
         Assert.Equal([grant], revoked["removed"]!.AsArray().Select(x => x!.GetValue<string>()));
         Assert.Equal(["g1", "r1"], revoked["impacted"]!.AsArray().Select(x => x!.GetValue<string>()).Order());
         Assert.Equal("access-revocation", revoked["incident"]!["kind"]!.GetValue<string>());
-        Assert.Empty((await owner.Get($"/v1/organizations/{org}/access?identityId={member.Id}"))["rows"]!.AsArray().Where(r => r!["access"]!.AsArray().Count > 0));
+        Assert.DoesNotContain((await owner.Get($"/v1/organizations/{org}/access?identityId={member.Id}"))["rows"]!.AsArray(), r => r!["access"]!.AsArray().Count > 0);
         await Refused(member.Http.GetAsync("/v1/resources/r1"), 403);
         await Refused(Secure(owner, org, "access-revoke", new { scopeId = org, identityId = member.Id, resourceId = "g1", reason = "again" }), 409, "no_access_to_revoke");
     }
@@ -169,7 +171,7 @@ public class SecurityTests
         var id = (await Ok(Secure(owner, org, "access-revoke", new { scopeId = org, identityId = admin.Id, resourceId = "g1", reason = "role change" })))["incident"]!["id"]!.GetValue<string>();
         await Refused(Secure(admin, org, "incident-update", new { scopeId = org, id, baseRevision = 1, note = "all fine" }), 403, "independent_incident_reviewer_required");
         await Refused(Secure(owner, org, "incident-update", new { scopeId = org, id, baseRevision = 0, note = "stale" }), 409, "incident_revision_conflict");
-        await Ok(Rotate(owner, org, "g1", "r1"));
+        await Ok(Rotate(owner, owner, org, ["g1", "r1"]));
         await Refused(Secure(owner, org, "incident-update", new { scopeId = org, id, baseRevision = 1, close = true }), 409, "incident_remediation_incomplete");
         await Ok(Secure(owner, org, "incident-update", new { scopeId = org, id, baseRevision = 1, resourceId = "g1", credentialStatus = "not-required" }));
         await Ok(Secure(owner, org, "incident-update", new { scopeId = org, id, baseRevision = 2, resourceId = "r1", credentialStatus = "replaced" }));
@@ -191,5 +193,72 @@ public class SecurityTests
         Assert.NotEqual(first["rows"]![0]!.ToJsonString(), second["rows"]![0]!.ToJsonString());
         await Ok(owner.Write(org, "r2", "record", "g1"));
         await Refused(owner.Http.GetAsync($"/v1/organizations/{org}/access?limit=1&after={second["after"]}&snapshot={snapshot}"), 409, "access_snapshot_changed");
+    }
+
+    [Fact]
+    public async Task Custody_of_a_group_is_reassigned_to_a_member_holding_a_durable_owner_grant()
+    {
+        var (vault, owner, org) = await Organization();
+        using var _ = vault;
+        var member = await Join(owner, org);
+        var target = new { scopeId = org, resourceId = "g1", identityId = member.Id, epoch = 1, baseRevision = 1 };
+        await Refused(Secure(owner, org, "custody-reassign", target), 409, "durable_custody_recipient_required");
+        var grant = await Share(owner, member, org, "g1", ["owner"]);
+        var moved = await Ok(Secure(owner, org, "custody-reassign", target));
+        Assert.Equal(["g1", "r1"], moved["affected"]!.AsArray().Select(x => x!.GetValue<string>()).Order());
+        var health = (await owner.Get($"/v1/organizations/{org}/administration"))["health"]!.AsArray().Single()!;
+        Assert.Equal(member.Id, health["custodian"]!.GetValue<string>());
+        await Refused(Rotate(owner, owner, org, ["g1", "r1"], [(grant, member.Id, "g1", ["owner"])]), 403, "rotation_custodian_required");
+        await Ok(Rotate(member, owner, org, ["g1", "r1"], [(grant, member.Id, "g1", ["owner"])]));
+        await Ok(member.Act("/v1/grants/accept", "grant.accept", new { id = grant, envelope = Cipher(), epoch = 2 }));
+        Assert.Equal(2, (await member.Get("/v1/resources/r1"))["resource"]!["epoch"]!.GetValue<int>());
+    }
+
+    [Fact]
+    public async Task Recovery_ownership_goes_to_the_member_who_took_custody_from_a_suspended_custodian()
+    {
+        var (vault, owner, org) = await Organization();
+        using var _ = vault;
+        var custodian = await Join(owner, org, "admin");
+        await Ok(owner.Act("/v1/memberships", "membership.change", await owner.WithAuthority(org, new { scopeId = org, identityId = custodian.Id, role = "owner" }), owner.Code()));
+        await Ok(custodian.Write(org, "g2"));
+        var recovery = await Join(owner, org);
+        var grant = "rec" + Guid.NewGuid().ToString("N")[..10];
+        await Ok(custodian.Act("/v1/grants", "grant.offer", await custodian.WithAuthority(org, new { id = grant, scopeId = org, resourceId = "g2", recipientId = recovery.Id, rights = new[] { "recovery" }, offer = Cipher(), parentGrantId = (string?)null, epoch = 1 }), custodian.Code()));
+        await Ok(recovery.Act("/v1/grants/accept", "grant.accept", new { id = grant, envelope = Cipher(), epoch = 1 }));
+        await Ok(Secure(owner, org, "member-security", new { scopeId = org, identityId = custodian.Id, suspended = true, incidentId = "inc4", reason = "compromised" }));
+        await Refused(Secure(owner, org, "recovery-ownership", new { scopeId = org, resourceId = "g2", identityId = recovery.Id, epoch = 1, baseRevision = 1 }), 403, "wrong_recovery_custodian");
+        await Ok(Rotate(recovery, owner, org, ["g2"], [(grant, recovery.Id, "g2", ["recovery"])], new() { ["g2"] = grant }));
+        await Ok(recovery.Act("/v1/grants/accept", "grant.accept", new { id = grant, envelope = Cipher(), epoch = 2 }));
+        var health = (await owner.Get($"/v1/organizations/{org}/administration"))["health"]!.AsArray().Single(h => h!["id"]!.GetValue<string>() == "g2")!;
+        Assert.Equal(recovery.Id, health["custodian"]!.GetValue<string>());
+        Assert.True(health["ownership"]!.GetValue<bool>());
+        var revision = health["revision"]!.GetValue<long>();
+        var owned = await Ok(Secure(owner, org, "recovery-ownership", new { scopeId = org, resourceId = "g2", identityId = recovery.Id, epoch = 2, baseRevision = revision }));
+        Assert.Equal(["owner"], owned["rights"]!.AsArray().Select(x => x!.GetValue<string>()));
+        Assert.Contains("owner", (await recovery.Get("/v1/resources/g2"))["rights"]!.AsArray().Select(x => x!.GetValue<string>()));
+    }
+
+    [Fact]
+    public async Task Background_maintenance_disables_an_expired_temporary_grant_without_any_request()
+    {
+        var (vault, owner, org) = await Organization();
+        var member = await Join(owner, org);
+        var expiresAt = Crypto.Now + 6;
+        var grant = await Share(owner, member, org, "g1", ["read"], expiresAt);
+        while (Crypto.Now <= expiresAt) await Task.Delay(250);
+        vault.Dispose();
+        // The same data directory on a restarted server: its maintenance pass runs at start.
+        using var restarted = new Vault(("Vault:DataDirectory", vault.Data));
+        GovernanceGrantDisable? disabled = null;
+        for (var i = 0; i < 100 && disabled == null; i++, await Task.Delay(200))
+            disabled = restarted.Store.Run(tx => tx.Get<GovernanceGrantDisable>("org-grant-disabled", grant));
+        Assert.Equal("expired", disabled?.Reason);
+        var admin = new Client(restarted); admin.Use(new JsonObject { ["accessToken"] = owner.Access });
+        var incident = (await admin.Get($"/v1/organizations/{org}/incidents"))["items"]!.AsArray().Single()!;
+        Assert.Equal(("access-expiry", member.Id), (incident["kind"]!.GetValue<string>(), incident["identityId"]!.GetValue<string>()));
+        var recipient = new Client(restarted); recipient.Use(new JsonObject { ["accessToken"] = member.Access });
+        var events = (await recipient.Get($"/v1/scopes/{org}/changes"))["events"]!.AsArray();
+        Assert.Contains(events, e => e!["kind"]!.GetValue<string>() == "access" && e["payload"]!["grantId"]?.GetValue<string>() == grant && e["payload"]!["state"]!.GetValue<string>() == "expired");
     }
 }
