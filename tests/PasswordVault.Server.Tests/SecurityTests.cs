@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Microsoft.Extensions.DependencyInjection;
 using static PasswordVault.Server.Tests.Client;
 
 namespace PasswordVault.Server.Tests;
@@ -68,13 +67,13 @@ public class SecurityTests
         Assert.Equal(2, admin["overview"]!["activeMembers"]!.GetValue<int>());
         Assert.Contains(admin["grant"]!.AsArray(), g => g!["recipientId"]!.GetValue<string>() == member.Id && g["active"]!.GetValue<bool>());
         var access = await owner.Get($"/v1/organizations/{org}/access?identityId={member.Id}");
-        Assert.Equal(["r1", "g1"], access["rows"]!.AsArray().Select(r => r!["resourceId"]!.GetValue<string>()).Order().Reverse());
-        Assert.Equal(["read"], access["rows"]![0]!["access"]!.AsArray().Select(x => x!.GetValue<string>()));
+        Assert.Equal(["g1", "r1"], access["rows"]!.AsArray().Select(r => r!["resourceId"]!.GetValue<string>()));
+        Assert.All(access["rows"]!.AsArray(), r => Assert.Equal(["read"], r!["access"]!.AsArray().Select(x => x!.GetValue<string>())));
         Assert.Empty((await owner.Get($"/v1/organizations/{org}/incidents"))["items"]!.AsArray());
-        var audit = await owner.Get($"/v1/organizations/{org}/audit");
-        Assert.NotNull(audit["snapshot"]);
+        var audit = (await owner.Get($"/v1/organizations/{org}/audit"))["events"]!.AsArray();
+        Assert.Contains(audit, e => e!["action"]!.GetValue<string>() == "grant.offer" && e["target"]!.GetValue<string>() == "g1");
         var governance = await owner.Get($"/v1/organizations/{org}/governance");
-        Assert.NotNull(governance);
+        Assert.Equal(org, governance["policy"]!["scopeId"]!.GetValue<string>());
     }
 
     [Fact]
