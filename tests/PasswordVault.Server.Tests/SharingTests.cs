@@ -37,16 +37,7 @@ public class SharingTests
             var r = (await owner.Get($"/v1/resources/{id}"))["resource"]!;
             resources.Add(new JsonObject { ["id"] = id, ["scopeId"] = org, ["kind"] = r["kind"]!.GetValue<string>(), ["parentId"] = r["parentId"]?.GetValue<string>(), ["restricted"] = false, ["ciphertext"] = Client.Cipher(), ["baseRevision"] = r["revision"]!.GetValue<long>(), ["epoch"] = r["epoch"]!.GetValue<int>() + 1 });
         }
-        return await Authority(owner, org, new JsonObject { ["scopeId"] = org, ["resources"] = resources, ["envelopes"] = new JsonObject(), ["grantRecipients"] = new JsonObject(), ["accessProtocol"] = 2 });
-    }
-
-    /// <summary>The data with the scope's authority revision and head added, read as a client that
-    /// resolves rotation proof references.</summary>
-    static async Task<JsonObject> Authority(Client c, string scope, JsonObject data)
-    {
-        var page = await c.Get($"/v1/scopes/{scope}/authorization?proofRefs=1");
-        data["authorityRevision"] = page["authorityRevision"]!.GetValue<long>(); data["authorityPrevious"] = page["authorityHead"]?.GetValue<string>();
-        return data;
+        return await owner.WithAuthority(org, new JsonObject { ["scopeId"] = org, ["resources"] = resources, ["envelopes"] = new JsonObject(), ["grantRecipients"] = new JsonObject(), ["accessProtocol"] = 2 });
     }
 
     [Fact]
@@ -209,7 +200,7 @@ public class SharingTests
         seen = (await friend.Get("/v1/resources/pg"))["resource"]!;
         Assert.True(seen["authorizationUpgradeRequired"]!.GetValue<bool>());
         Assert.Equal("", seen["ciphertext"]!.GetValue<string>());
-        var upgrade = await Authority(owner, scope, new JsonObject { ["scopeId"] = scope, ["legacyGrants"] = new JsonArray() });
+        var upgrade = await owner.WithAuthority(scope, new JsonObject { ["scopeId"] = scope, ["legacyGrants"] = new JsonArray() });
         upgrade["approvalBindingRevision"] = upgrade["authorityRevision"]!.GetValue<long>();
         await Client.Ok(Personal(owner, "/v1/organizations/authorization-upgrade", "organization.authorization-upgrade", upgrade, [], [], owner.Code()));
         Assert.True((await owner.Get("/v1/resources/pg"))["resource"]!["rotationRequired"]!.GetValue<bool>());
