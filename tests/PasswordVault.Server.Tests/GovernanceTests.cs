@@ -13,19 +13,9 @@ public class GovernanceTests
         var org = await founder.CreateOrganization();
         return (vault, org, await founder.Unlock(org));
     }
-    /// <summary>A new user invited by the admin, accepting, and unlocked into the organization.</summary>
-    static async Task<Client> Join(Client admin, string org)
-    {
-        var user = await admin.Vault.Member();
-        var id = "i" + Guid.NewGuid().ToString("N")[..12];
-        await Client.Ok(admin.Act("/v1/invitations", "invitation.create", await admin.WithAuthority(org, new { id, scopeId = org, recipientId = user.Id, role = "member", tokenHash = Client.Cipher(32), expires = Crypto.Now + 3600 }), admin.Code()));
-        var invite = (await user.Get("/v1/invitations")).AsArray().Single(i => i!["id"]!.GetValue<string>() == id)!;
-        await Client.Ok(user.Act("/v1/invitations/accept", "invitation.accept", new { id, scopeId = org, authorityRevision = invite["authorityRevision"]!.GetValue<long>(), authorityPrevious = invite["authorityHead"]?.GetValue<string>() }));
-        return await user.Unlock(org);
-    }
     static async Task<HttpResponseMessage> Promote(Client owner, string org, string identityId, string? approvalId = null)
         => await owner.Act("/v1/memberships", "membership.change", await owner.WithAuthority(org, new { scopeId = org, identityId, role = "owner", approvalId }), owner.Code());
-    static async Task<Client> JoinAsOwner(Client owner, string org) { var user = await Join(owner, org); await Client.Ok(Promote(owner, org, user.Id)); return user; }
+    static async Task<Client> JoinAsOwner(Client owner, string org) { var user = await owner.Join(org); await Client.Ok(Promote(owner, org, user.Id)); return user; }
     /// <summary>Posts a signed governance operation with the authority base and a fresh code.</summary>
     static async Task<HttpResponseMessage> Govern(Client admin, string org, string operation, object data)
         => await admin.Act("/v1/organizations/governance/" + operation, "organization." + operation, await admin.WithAuthority(org, data), admin.Code());
@@ -38,7 +28,7 @@ public class GovernanceTests
     {
         var (vault, org, first) = await Organization();
         var second = await JoinAsOwner(first, org); await JoinAsOwner(first, org);
-        var member = await Join(first, org);
+        var member = await first.Join(org);
         await Client.Ok(Govern(first, org, "security-policy", Policy(org, 0, true)));
         return (vault, org, first, second, member);
     }
@@ -52,7 +42,7 @@ public class GovernanceTests
     public async Task Team_is_created_renamed_and_deleted()
     {
         var (vault, org, owner) = await Organization(); using var _ = vault;
-        var a = await Join(owner, org); var b = await Join(owner, org);
+        var a = await owner.Join(org); var b = await owner.Join(org);
         var team = await Client.Ok(Govern(owner, org, "team.update", new { scopeId = org, id = "t1", name = "Ops", memberIds = new[] { a.Id, b.Id }, baseRevision = 0 }));
         Assert.Equal(1, team["revision"]!.GetValue<long>());
         await Client.Ok(Govern(owner, org, "team.update", new { scopeId = org, id = "t1", name = "Operations", memberIds = new[] { a.Id, b.Id }, baseRevision = 1 }));
@@ -121,7 +111,7 @@ public class GovernanceTests
     public async Task An_approval_is_consumed_once()
     {
         var (vault, org, first, second, member) = await TwoPersonOrganization(); using var _ = vault;
-        var other = await Join(first, org);
+        var other = await first.Join(org);
         await Client.Ok(Propose(first, org, "a1", member.Id));
         await Client.Ok(Decide(second, org, "a1", member.Id));
         await Client.Refused(Promote(first, org, other.Id, "a1"), 409, "invalid_owner_approval");
@@ -134,7 +124,7 @@ public class GovernanceTests
     public async Task A_review_closes_only_once_a_revoke_is_carried_out_and_rotated()
     {
         var (vault, org, owner) = await Organization(); using var _ = vault;
-        var a = await Join(owner, org);
+        var a = await owner.Join(org);
         await Client.Ok(owner.Write(org, "g1"));
         await Client.Ok(Offer(owner, org, "gr1", "g1", a.Id));
         await Client.Ok(a.Act("/v1/grants/accept", "grant.accept", new { id = "gr1", envelope = Client.Cipher(), epoch = 1 }));
@@ -192,7 +182,7 @@ public class GovernanceTests
     public async Task A_team_grant_follows_team_membership()
     {
         var (vault, org, owner) = await Organization(); using var _ = vault;
-        var a = await Join(owner, org); var b = await Join(owner, org);
+        var a = await owner.Join(org); var b = await owner.Join(org);
         await Client.Ok(owner.Write(org, "g1"));
         await Client.Ok(Govern(owner, org, "team.update", new { scopeId = org, id = "t1", name = "Ops", memberIds = new[] { a.Id }, baseRevision = 0 }));
         await Client.Refused(Offer(owner, org, "gr0", "g1", b.Id, teamId: "t1", teamRevision: 1), 409, "team_membership_changed");
@@ -210,7 +200,7 @@ public class GovernanceTests
     public async Task Temporary_access_beyond_the_policy_hours_is_refused()
     {
         var (vault, org, owner) = await Organization(); using var _ = vault;
-        var a = await Join(owner, org);
+        var a = await owner.Join(org);
         await Client.Ok(owner.Write(org, "g1"));
         await Client.Ok(Govern(owner, org, "security-policy", Policy(org, 0, false, true, 2)));
         await Client.Refused(Offer(owner, org, "gr1", "g1", a.Id), 409, "temporary_access_required");

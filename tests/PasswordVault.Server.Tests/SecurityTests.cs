@@ -17,18 +17,6 @@ public class SecurityTests
         return (vault, owner, org);
     }
 
-    /// <summary>Registers a user, has the owner invite them and returns their organization session.</summary>
-    static async Task<Client> Join(Client owner, string org, string role = "member")
-    {
-        var personal = await owner.Vault.Member();
-        var id = "inv" + Guid.NewGuid().ToString("N")[..10];
-        var invite = new { id, scopeId = org, recipientId = personal.Id, role, tokenHash = Crypto.Hash(id), expires = Crypto.Now + 3600 };
-        await Ok(owner.Act("/v1/invitations", "invitation.create", await owner.WithAuthority(org, invite), owner.Code()));
-        var listed = (await personal.Get("/v1/invitations")).AsArray().Single(i => i!["id"]!.GetValue<string>() == id)!;
-        await Ok(personal.Act("/v1/invitations/accept", "invitation.accept", new { id, scopeId = org, authorityRevision = listed["authorityRevision"]!.GetValue<long>(), authorityPrevious = listed["authorityHead"]?.GetValue<string>() }));
-        return await personal.Unlock(org);
-    }
-
     /// <summary>The owner offers rights on a group it created; the recipient accepts.</summary>
     static async Task<string> Share(Client owner, Client recipient, string org, string resourceId, string[] rights, long? expiresAt = null)
     {
@@ -61,7 +49,7 @@ public class SecurityTests
     {
         var (vault, owner, org) = await Organization();
         using var _ = vault;
-        var member = await Join(owner, org);
+        var member = await owner.Join(org);
         await Share(owner, member, org, "g1", ["read"]);
         var admin = await owner.Get($"/v1/organizations/{org}/administration");
         Assert.Equal(2, admin["overview"]!["activeMembers"]!.GetValue<int>());
@@ -81,7 +69,7 @@ public class SecurityTests
     {
         var (vault, owner, org) = await Organization();
         using var _ = vault;
-        var member = await Join(owner, org);
+        var member = await owner.Join(org);
         await Share(owner, member, org, "g1", ["read"]);
         var suspended = await Ok(Secure(owner, org, "member-security", new { scopeId = org, identityId = member.Id, suspended = true, incidentId = "inc1", reason = "phished", kind = "compromise" }));
         Assert.True(suspended["member"]!["suspended"]!.GetValue<bool>());
@@ -109,7 +97,7 @@ public class SecurityTests
     {
         var (vault, owner, org) = await Organization();
         using var _ = vault;
-        var member = await Join(owner, org);
+        var member = await owner.Join(org);
         await Ok(Secure(owner, org, "device-security", new { scopeId = org, identityId = member.Id, action = "end-sessions" }));
         await Refused(member.Http.GetAsync($"/v1/scopes/{org}/resources"), 401);
         var again = await member.Unlock(org);
@@ -126,7 +114,7 @@ public class SecurityTests
     {
         var (vault, owner, org) = await Organization();
         using var _ = vault;
-        var member = await Join(owner, org);
+        var member = await owner.Join(org);
         var grant = await Share(owner, member, org, "g1", ["read"]);
         var revoked = await Ok(Secure(owner, org, "access-revoke", new { scopeId = org, identityId = member.Id, resourceId = "g1", reason = "left the team" }));
         Assert.Equal([grant], revoked["removed"]!.AsArray().Select(x => x!.GetValue<string>()));
@@ -142,7 +130,7 @@ public class SecurityTests
     {
         var (vault, owner, org) = await Organization();
         using var _ = vault;
-        var member = await Join(owner, org);
+        var member = await owner.Join(org);
         await Refused(member.Http.GetAsync($"/v1/organizations/{org}/administration"), 403, "organization_admin_required");
         await Refused(Secure(member, org, "member-security", new { scopeId = org, identityId = owner.Id, suspended = true, incidentId = "inc3", reason = "takeover" }), 403, "organization_admin_required");
     }
@@ -152,7 +140,7 @@ public class SecurityTests
     {
         var (vault, owner, org) = await Organization();
         using var _ = vault;
-        var member = await Join(owner, org);
+        var member = await owner.Join(org);
         await Ok(Secure(owner, org, "member-security", new { scopeId = org, identityId = member.Id, suspended = true, incidentId = "inc2", reason = "stolen laptop" }));
         var fresh = member.OtherDevice(); fresh.Certificate = fresh.MakeCertificate(org);
         await Refused(fresh.Post("/auth/organization/unlock", new { organizationId = org, certificate = fresh.Certificate, assertion = await fresh.Assert("organization", fresh.Certificate, org), code = fresh.Code() }), 403);
@@ -165,7 +153,7 @@ public class SecurityTests
     {
         var (vault, owner, org) = await Organization();
         using var _ = vault;
-        var admin = await Join(owner, org, "admin");
+        var admin = await owner.Join(org, "admin");
         await Share(owner, admin, org, "g1", ["read"]);
         var id = (await Ok(Secure(owner, org, "access-revoke", new { scopeId = org, identityId = admin.Id, resourceId = "g1", reason = "role change" })))["incident"]!["id"]!.GetValue<string>();
         await Refused(Secure(admin, org, "incident-update", new { scopeId = org, id, baseRevision = 1, note = "all fine" }), 403, "independent_incident_reviewer_required");
@@ -183,7 +171,7 @@ public class SecurityTests
     {
         var (vault, owner, org) = await Organization();
         using var _ = vault;
-        var member = await Join(owner, org);
+        var member = await owner.Join(org);
         await Share(owner, member, org, "g1", ["read"]);
         var first = await owner.Get($"/v1/organizations/{org}/access?limit=1");
         Assert.True(first["more"]!.GetValue<bool>());
@@ -199,7 +187,7 @@ public class SecurityTests
     {
         var (vault, owner, org) = await Organization();
         using var _ = vault;
-        var member = await Join(owner, org);
+        var member = await owner.Join(org);
         var target = new { scopeId = org, resourceId = "g1", identityId = member.Id, epoch = 1, baseRevision = 1 };
         await Refused(Secure(owner, org, "custody-reassign", target), 409, "durable_custody_recipient_required");
         var grant = await Share(owner, member, org, "g1", ["owner"]);
@@ -218,10 +206,10 @@ public class SecurityTests
     {
         var (vault, owner, org) = await Organization();
         using var _ = vault;
-        var custodian = await Join(owner, org, "admin");
+        var custodian = await owner.Join(org, "admin");
         await Ok(owner.Act("/v1/memberships", "membership.change", await owner.WithAuthority(org, new { scopeId = org, identityId = custodian.Id, role = "owner" }), owner.Code()));
         await Ok(custodian.Write(org, "g2"));
-        var recovery = await Join(owner, org);
+        var recovery = await owner.Join(org);
         var grant = "rec" + Guid.NewGuid().ToString("N")[..10];
         await Ok(custodian.Act("/v1/grants", "grant.offer", await custodian.WithAuthority(org, new { id = grant, scopeId = org, resourceId = "g2", recipientId = recovery.Id, rights = new[] { "recovery" }, offer = Cipher(), parentGrantId = (string?)null, epoch = 1 }), custodian.Code()));
         await Ok(recovery.Act("/v1/grants/accept", "grant.accept", new { id = grant, envelope = Cipher(), epoch = 1 }));
@@ -242,7 +230,7 @@ public class SecurityTests
     public async Task Background_maintenance_disables_an_expired_temporary_grant_without_any_request()
     {
         var (vault, owner, org) = await Organization();
-        var member = await Join(owner, org);
+        var member = await owner.Join(org);
         var expiresAt = Crypto.Now + 6;
         var grant = await Share(owner, member, org, "g1", ["read"], expiresAt);
         while (Crypto.Now <= expiresAt) await Task.Delay(250);

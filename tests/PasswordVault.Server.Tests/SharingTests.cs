@@ -8,15 +8,12 @@ public class SharingTests
     static async Task<(Vault Vault, Client Owner, Client Member, string Org)> Organization()
     {
         var vault = new Vault();
-        var owner = await vault.Owner(); var member = await vault.Member();
+        var owner = await vault.Owner();
         var org = await owner.CreateOrganization(); var admin = await owner.Unlock(org);
-        var invite = "i" + Guid.NewGuid().ToString("N")[..10];
-        await Client.Ok(admin.Act("/v1/invitations", "invitation.create", await admin.WithAuthority(org, new { id = invite, scopeId = org, recipientId = member.Id, role = "member", tokenHash = Crypto.Hash("token"), expires = Crypto.Now + 3600 }), owner.Code()));
-        var pending = (await member.Get("/v1/invitations")).AsArray().Single(i => i!["id"]!.GetValue<string>() == invite)!;
-        await Client.Ok(member.Act("/v1/invitations/accept", "invitation.accept", new { id = invite, scopeId = org, authorityRevision = pending["authorityRevision"]!.GetValue<long>(), authorityPrevious = pending["authorityHead"]?.GetValue<string>() }));
+        var member = await admin.Join(org);
         await Client.Ok(admin.Write(org, "g1"));
         await Client.Ok(admin.Write(org, "r1", "record", "g1"));
-        return (vault, admin, await member.Unlock(org), org);
+        return (vault, admin, member, org);
     }
 
     static async Task<HttpResponseMessage> Offer(Client sender, string org, string id, string recipient, string[] rights, string resource = "g1", string? parent = "initial-g1", int epoch = 1, string? code = null)

@@ -127,6 +127,17 @@ public sealed class Client
         device.Use(await Ok(device.Post("/auth/organization/unlock", new { organizationId, certificate = device.Certificate, assertion = await device.Assert("organization", device.Certificate, organizationId), code = Code() })));
         return device;
     }
+    /// <summary>From this organization session, invites a newly registered user, who accepts the
+    /// invitation and unlocks the organization; returns that user's organization session.</summary>
+    public async Task<Client> Join(string org, string role = "member")
+    {
+        var user = await Vault.Member();
+        var id = "i" + Guid.NewGuid().ToString("N")[..12];
+        await Ok(Act("/v1/invitations", "invitation.create", await WithAuthority(org, new { id, scopeId = org, recipientId = user.Id, role, tokenHash = Crypto.Hash(id), expires = Crypto.Now + 3600 }), Code()));
+        var invite = (await user.Get("/v1/invitations")).AsArray().Single(i => i!["id"]!.GetValue<string>() == id)!;
+        await Ok(user.Act("/v1/invitations/accept", "invitation.accept", new { id, scopeId = org, authorityRevision = invite["authorityRevision"]!.GetValue<long>(), authorityPrevious = invite["authorityHead"]?.GetValue<string>() }));
+        return await user.Unlock(org);
+    }
     /// <summary>The signed data with the scope's current authority revision and head added, as
     /// writes that the authority journal covers carry them.</summary>
     public async Task<JsonObject> WithAuthority(string scope, object data)
