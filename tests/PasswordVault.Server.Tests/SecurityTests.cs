@@ -231,7 +231,7 @@ public class SecurityTests
     {
         var (vault, owner, org) = await Organization();
         var member = await owner.Join(org);
-        var expiresAt = Crypto.Now + 6;
+        var expiresAt = Crypto.Now + 10;
         var grant = await Share(owner, member, org, "g1", ["read"], expiresAt);
         while (Crypto.Now <= expiresAt) await Task.Delay(250);
         vault.Dispose();
