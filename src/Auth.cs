@@ -70,10 +70,10 @@ public sealed class Auth
         // The two organization purposes require an organization id, and every other purpose must
         // have none. An empty string counts as none.
         Require.That(request.Purpose is "organization" or "organization_hello" == (!string.IsNullOrEmpty(request.OrganizationId)), "invalid_challenge_scope");
-        if (request.OrganizationId is not null) Require.Id(request.OrganizationId);
-        var c = new Challenge(Crypto.Random(), request.IdentityId, request.DeviceId, request.Purpose, Crypto.Now + 120, request.OrganizationId);
+        var organizationId = string.IsNullOrEmpty(request.OrganizationId) ? null : Require.Id(request.OrganizationId);
+        var c = new Challenge(Crypto.Random(), request.IdentityId, request.DeviceId, request.Purpose, Crypto.Now + 120, organizationId);
         var response = "v2." + challengeProtector.Protect(JsonSerializer.Serialize(c, Store.Json));
-        return new { challenge = response, aud = serverOptions.PublicOrigin + "/auth/" + request.Purpose, expiresIn = 120, organizationId = request.OrganizationId };
+        return new { challenge = response, aud = serverOptions.PublicOrigin + "/auth/" + request.Purpose, expiresIn = 120, organizationId };
     }
     /// <summary>
     /// Verifies a device-signed assertion and consumes its challenge inside the caller's
@@ -227,7 +227,7 @@ public sealed class Auth
             }
             if (p.InvitationId is not null) { var invite = tx.Need<Invite>("invite", p.InvitationId); Require.That(ValidInvite(tx, invite), "invalid_invitation", 403); }
             tx.Remove("pending", p.Id);
-            return new { tokens = Tokens(tx, u.Id, p.Certificate.DeviceId), recoveryCodes = recovery, administrator = p.Setup is not null, organizationId = p.InvitationId };
+            return new { tokens = Tokens(tx, u.Id, p.Certificate.DeviceId), recoveryCodes = recovery, administrator = p.Setup is not null, organizationId = p.InvitationId is null ? null : tx.Need<Invite>("invite", p.InvitationId).ScopeId };
         });
     }
 

@@ -119,7 +119,8 @@ public sealed partial class VaultService(Store store, Auth auth, ServerOptions o
             {
                 // Removing the invitation consumes it, so it can be accepted once at most, and
                 // only by its named recipient.
-                if (!invitations.Remove(Crypto.Text(data, "id"), out var pending) || pending.Recipient != issuer) continue;
+                if (!invitations.TryGetValue(Crypto.Text(data, "id"), out var pending) || pending.Recipient != issuer) continue;
+                invitations.Remove(Crypto.Text(data, "id"));
                 var issuerRole = roles.GetValueOrDefault(pending.Issuer);
                 // Acceptance counts only when the invitation is not invalidated, its expiry is
                 // later than the statement's iat minus 30 seconds, neither party is suspended, and
