@@ -225,9 +225,9 @@ public sealed class Auth
                 tx.Put("administrator", u.Id, u.Id, new { identityId = u.Id });
                 tx.Put("server_account", u.Id, "server", new ServerAccount(u.Id, "superadmin", false, false));
             }
-            if (p.InvitationId is not null) { var invite = tx.Need<Invite>("invite", p.InvitationId); Require.That(ValidInvite(tx, invite), "invalid_invitation", 403); }
+            var invite = p.InvitationId is null ? null : tx.Need<Invite>("invite", p.InvitationId); Require.That(invite is null || ValidInvite(tx, invite), "invalid_invitation", 403);
             tx.Remove("pending", p.Id);
-            return new { tokens = Tokens(tx, u.Id, p.Certificate.DeviceId), recoveryCodes = recovery, administrator = p.Setup is not null, organizationId = p.InvitationId is null ? null : tx.Need<Invite>("invite", p.InvitationId).ScopeId };
+            return new { tokens = Tokens(tx, u.Id, p.Certificate.DeviceId), recoveryCodes = recovery, administrator = p.Setup is not null, organizationId = invite?.ScopeId };
         });
     }
 
